@@ -1,0 +1,44 @@
+using Ikev2VPN.Models;
+using System.Collections.Generic;
+
+namespace Ikev2VPN.Rest.response
+{
+    /// <summary>
+    /// Both notice lists stay null, not empty, when the reply omits them, so check them before
+    /// iterating. Result defaults to 0 and Dns_protect to null.
+    /// </summary>
+    public class CheckLoginResponse
+    {
+        private int result;
+        private string id;
+        private string dns_protect;
+        private List<NoticeModel> user_notice;
+        private List<NoticeModel> common_notice;
+        public int Result
+        {
+            get { return result; }
+            set { result = value; }
+        }
+        public string Dns_protect
+        {
+            get { return dns_protect; }
+            set { dns_protect = value; }
+        }
+
+        public string ID
+        {
+            get { return id; }
+            set { id = value; }
+        }
+        public List<NoticeModel> User_notice
+        {
+            get { return user_notice; }
+            set { user_notice = value; }
+        }
+        public List<NoticeModel> Common_notice
+        {
+            get { return common_notice; }
+            set { common_notice = value; }
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+using Ikev2VPN.Common;
+using Ikev2VPN.Rest;
+using Ikev2VPN.Rest.request;
+using Ikev2VPN.Rest.response;
+using Ikev2VPN.Properties;
+using System.Threading.Tasks;
+
+namespace Ikev2VPN.Views
+{
+
+    public partial class UserInfoView : Page
+    {
+        MainWindow mainForm;
+        private const int CSIDL_STARTUP = 0x0007; // Startup folder path
+
+        [DllImport("shell32.dll", EntryPoint = "SHGetSpecialFolderPath")]
+        private static extern bool SHGetSpecialFolderPath(IntPtr hwndOwner, [Out] StringBuilder lpszPath, int nFolder, bool fCreate);
+
+        RestService restClient = RestService.Instance;
+        public UserInfoView(MainWindow mainWindow)
+        {
+            InitializeComponent();
+            mainForm = mainWindow;
+        }
+
+        void initRestService()
+        {
+            // Cycles serverIndex through 0..4 and back to 0, so the sixth failure in a row returns
+            // to the first server.
+            if (Global.serverIndex == 4) { 
+                Global.serverIndex = 0;
+            } else {
+                Global.serverIndex++;
+            }
+            var restClient = new RestService();
+        }
+        
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            // A failure reading the auto-start state is ignored and leaves the box unchanged.
+            try { cbAutoStart.IsChecked = MainWindow.IsAutoStartEnabledStatic(); } catch { }
+            ShowLoding();
+            
+            Task.Run(() =>
+            {
+                var loginResponse = restClient.GetUserInfo(new GetUserInfoRequest());
+                
+                // Retries until some server answers with a non-null response; each retry advances
+                // Global.serverIndex, so the loop runs with no limit or delay while every server
+                // fails.
+                while (loginResponse == null) {
+                    this.initRestService();
+                    loginResponse = restClient.GetUserInfo(new GetUserInfoRequest());
+                }
+                
+                // Persists whichever base URL finally answered so it can be reused later.
+                RegistryTools.SaveSetting(Global.APP_NAME, "API_URL", Global.USED_BASE_URL);
+                // Only 200 and 400 are handled; any other result leaves the loading indicators
+                // showing.
+                switch (loginResponse.Result)
+                {
+                    case 200:
+                        // Control updates must run on the UI thread because this code runs inside
+                        // Task.Run.
+                        Application.Current.Dispatcher.Invoke(delegate
+                        {
+                            textEmail.Content = loginResponse.Email;
+                            textName.Content = loginResponse.Username;
+                            if (string.IsNullOrEmpty(loginResponse.ProductName))
+                            {
+                                textItem.Content = (string)Application.Current.Resources["text_empty"];
+                            }
+                            else
+                            {
+                                textItem.Content = loginResponse.ProductName;
+                            }
+                            if (string.IsNullOrEmpty(loginResponse.InfoValue))
+                            {
+                                textExpired.Content = (string)Application.Current.Resources["text_empty"];
+                            }
+                            else
+                            {
+                                textExpired.Content = loginResponse.InfoValue;
+                            }
+                            textRefcode.Content = loginResponse.Rec;
+                            HideLoding();
+                        });
+                        break;
+                    case 400:
+                        Application.Current.Dispatcher.Invoke(delegate
+                        {
+                            mainForm.HideSideMenu();
+                            // Clearing and saving the session values before navigating means the
+                            // next start also begins signed out.
+                            Ikev2VPN.Properties.Settings.Default.sessionid = string.Empty;
+                            Ikev2VPN.Properties.Settings.Default.csrftoken = string.Empty;
+                            Ikev2VPN.Properties.Settings.Default.Save();
+                            NavigationService.Navigate(new IntroView(mainForm));
+                            // Removing the back entry stops the user from returning to this page
+                            // after the expired session is cleared.
+                            NavigationService.RemoveBackEntry();
+                        });
+                        break;
+                }
+            });
+        }
+
+        void ShowLoding() 
+        {
+            textEmail.Visibility = Visibility.Hidden;
+            lodingEmail.Visibility = Visibility.Visible;
+            lodingEmail.IsIndeterminate = true;
+            UserInfo.Visibility = Visibility.Hidden;
+            lodingInfo.Visibility = Visibility.Visible;
+            lodingInfo.IsIndeterminate = true;
+        }
+
+        void HideLoding() 
+        {
+            textEmail.Visibility = Visibility.Visible;
+            lodingEmail.Visibility = Visibility.Hidden;
+            lodingEmail.IsIndeterminate = false;
+            UserInfo.Visibility = Visibility.Visible;
+            lodingInfo.Visibility = Visibility.Hidden;
+            lodingInfo.IsIndeterminate = false;
+        }
+
+        private void BtnCopy_Click(object sender, RoutedEventArgs e)
+        {
+            // Content is null until a 200 response fills it, so ToString would throw before that.
+            Clipboard.SetText(textRefcode.Content.ToString());
+            MessageBox.Show((string)Application.Current.Resources["text_copy_alert"], (string)Application.Current.Resources["text_alert"]);
+        }
+
+        private void StartApp(object sender, RoutedEventArgs e)
+        {
+            // Checked and Unchecked both call this, so the saved setting follows the box's current
+            // state.
+            try { MainWindow.SetAutoStartStatic(((CheckBox)sender).IsChecked == true); } catch { }
+        }
+    }
+}
