@@ -6,7 +6,6 @@ namespace Ikev2VPN.Common
     using System.Collections.Generic;
     using System.Security.Cryptography;
     using System.Windows.Threading;
-    using V2RayConfig;
 
     /// <summary>
     /// Process-wide shared state with no locking; the WPF dispatcher and timers read and write

@@ -17,7 +17,6 @@ using System.Linq;
 using Ikev2VPN.Models;
 using System.Management;
 using System.Text;
-using Ikev2VPN.Models.confStructure;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 using System.Reflection;
@@ -208,48 +207,7 @@ namespace Ikev2VPN.Views
                     // 로그인 성공 시 서버가 내려 준 DNS 보호 정책을 전역 상태로 반영한다.
                     DnsProtectionManager.ApplyServerPolicy(response.Dns_protect);
 
-                    List<NoticeModel> uNotice = response.User_notice;
-                    List<NoticeModel> cNotice = response.Common_notice;
-
-                    var noticeID = 0;
-                    var currentNoticeID = 0;
-
-                    // NOTICE_ID of 0 means no notice has been recorded, and noticeID stays 0, so
-                    // any notice with a positive id counts as new.
-                    if ((int)RegistryTools.GetSetting(Global.APP_NAME, "NOTICE_ID", 0) != 0)
-                        noticeID = (int)RegistryTools.GetSetting(Global.APP_NAME, "NOTICE_ID", 0);
-
-                    if (uNotice != null && uNotice.Count > 0)
-                    {
-                        Global.noticeModel = uNotice[0];
-
-                        if (uNotice[0].Id > noticeID)
-                        {
-                            currentNoticeID = uNotice[0].Id;
-                            Global.isNewNotice = true;
-                        }
-
-                    }
-
-                    // The common notice replaces the user notice only when its id is larger; when
-                    // the user notice was not newer than the stored id, currentNoticeID is 0 and
-                    // any positive common id wins.
-                    if (cNotice != null && cNotice.Count > 0)
-                    {
-                        if (Global.noticeModel != null)
-                        {
-                            if (currentNoticeID < cNotice[0].Id)
-                                Global.noticeModel = cNotice[0];
-                        }
-                        else
-                        {
-                            Global.noticeModel = cNotice[0];
-                        }
-
-                        if (cNotice[0].Id > noticeID)
-                            Global.isNewNotice = true;
-                    }
-
+                    ApplyNotices(response.User_notice, response.Common_notice);
 
                     // Server lists must be filled before MainView is created; the ping pass
                     // started inside keeps running after navigation.
@@ -263,19 +221,65 @@ namespace Ikev2VPN.Views
             NavigationService.Navigate(new LoginView(mainForm));
         }
 
-        private void InitServer()
+        /// <summary>
+        /// Keeps the newest of the user and common notices in Global.noticeModel and flags it as
+        /// new when its id is above the stored NOTICE_ID; LoginView does the same after a login.
+        /// </summary>
+        internal static void ApplyNotices(List<NoticeModel> uNotice, List<NoticeModel> cNotice)
+        {
+            var noticeID = 0;
+            var currentNoticeID = 0;
+
+            // NOTICE_ID of 0 means no notice has been recorded, and noticeID stays 0, so
+            // any notice with a positive id counts as new.
+            if ((int)RegistryTools.GetSetting(Global.APP_NAME, "NOTICE_ID", 0) != 0)
+                noticeID = (int)RegistryTools.GetSetting(Global.APP_NAME, "NOTICE_ID", 0);
+
+            if (uNotice != null && uNotice.Count > 0)
+            {
+                Global.noticeModel = uNotice[0];
+
+                if (uNotice[0].Id > noticeID)
+                {
+                    currentNoticeID = uNotice[0].Id;
+                    Global.isNewNotice = true;
+                }
+
+            }
+
+            // The common notice replaces the user notice only when its id is larger; when
+            // the user notice was not newer than the stored id, currentNoticeID is 0 and
+            // any positive common id wins.
+            if (cNotice != null && cNotice.Count > 0)
+            {
+                if (Global.noticeModel != null)
+                {
+                    if (currentNoticeID < cNotice[0].Id)
+                        Global.noticeModel = cNotice[0];
+                }
+                else
+                {
+                    Global.noticeModel = cNotice[0];
+                }
+
+                if (cNotice[0].Id > noticeID)
+                    Global.isNewNotice = true;
+            }
+        }
+
+        internal static void InitServer()
         {
             int retryCnt = 0;
             // Same retry pattern as CheckLogin: the first call plus at most three more, each
             // against the next API server.
-            GetServerListResponse response = restClient.GetServerList(new GetServerListRequest());
+            GetServerListResponse response = RestService.Instance.GetServerList(new GetServerListRequest());
             while (response == null)
             {
                 if (retryCnt == 3)
                     break;
 
                 initRestService();
-                response = restClient.GetServerList(new GetServerListRequest());
+                response = RestService.Instance.GetServerList(new GetServerListRequest());
 
                 retryCnt++;
             }
@@ -354,7 +358,7 @@ namespace Ikev2VPN.Views
         /// keeping the lowest round-trip time for each protocol. For example, IKEv2 servers at 40
         /// ms and 25 ms leave the 25 ms one in OPT_SERVER_IKEV2.
         /// </summary>
-        private async Task pingServersAsync()
+        private static async Task pingServersAsync()
         {
             Console.WriteLine(DateTime.Now);
             var serverList = Global.TotalServerList;
@@ -473,7 +477,7 @@ namespace Ikev2VPN.Views
         /// Each call returns a new instance, so every protocol list owns its own auto entry. The
         /// empty Hostdomain marks it as the pseudo server, not a real host.
         /// </summary>
-        private ServerModel getAutoServer()
+        private static ServerModel getAutoServer()
         {
             ServerModel serverModel = new ServerModel
             {
@@ -548,7 +552,7 @@ namespace Ikev2VPN.Views
         /// Cycles serverIndex through 0..4 and wraps after 4; the RestService constructor is
         /// expected to pick up the new index.
         /// </summary>
-        private void initRestService()
+        private static void initRestService()
         {
             if (Global.serverIndex == 4)
                 Global.serverIndex = 0;
