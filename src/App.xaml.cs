@@ -1,4 +1,6 @@
+using System.Threading.Tasks;
 using System.Windows;
+using Ikev2VPN.Common;
 
 namespace Ikev2VPN
 {
@@ -10,6 +12,8 @@ namespace Ikev2VPN
     {
         private void Application_Startup(object sender, StartupEventArgs e)
         {
+            // DNS settings a crashed run left protected are put back before anything connects.
+            Task.Run(() => DnsProtectionManager.HealLeftoverOnStartup());
             MainWindow window = new MainWindow();
             MainWindow = window;
             window.Show();

@@ -23,7 +23,36 @@ namespace Ikev2VPN
         {
             InitializeComponent();
             Title = VpnClient.getAppName();
+            Closing += MainWindow_Closing;
+            ConnectionMonitor.Tick += OnTick;
+            ConnectionMonitor.Start();
             mainFrame.Navigate(new IntroView(this));
+        }
+
+        /// <summary>
+        /// Runs on a worker every few seconds and on each RAS or address change: the heartbeat
+        /// that DNS healing reads, then the connection's state and the main page.
+        /// </summary>
+        private static void OnTick()
+        {
+            DnsGuard.Beat();
+            Global.vpnAdapter.CheckState();
+            MainView view = Global.mainView;
+            if (view != null) view.Dispatcher.BeginInvoke((Action)view.RefreshState);
+        }
+
+        /// <summary>
+        /// Disconnects on exit, then puts DNS back and clears this run's heartbeat.
+        /// </summary>
+        private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            VPN vpn = Global.vpnAdapter;
+            Task.Run(() =>
+            {
+                try { vpn.Disconnect(); } catch { }
+                DnsProtectionManager.SyncWithConnection();
+                DnsGuard.ClearBeat();
+            }).Wait(15000);
         }
 
         /// <summary>
@@ -94,6 +123,8 @@ namespace Ikev2VPN
         {
             HideSideMenu();
             IsEnabled = false;
+            VPN vpn = Global.vpnAdapter;
+            if (Global.IsConnected) await Task.Run(() => vpn.Disconnect());
             // The reply is not needed: the session is dropped here whatever the server says.
             await Task.Run(() => { try { RestService.Instance.LogOut(new LogOutRequest()); } catch { } });
             Properties.Settings.Default.sessionid = string.Empty;

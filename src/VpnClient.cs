@@ -195,9 +195,9 @@ namespace Ikev2VPN.Common
 
             // Get Available RAS device then Check on destination vpn protocol
             RasDevice.GetDevices();
-            // The device is chosen by substring of the protocol name. If none matches, rasDevice
-            // is null.
-            RasDevice rasDevice = RasDevice.GetDevices().FirstOrDefault(d => d.Name.Contains(protocol));
+            // The device is chosen by the protocol's part of the device name, as RasEntryGuard
+            // checks it. If none matches, rasDevice is null.
+            RasDevice rasDevice = RasDevice.GetDevices().FirstOrDefault(d => d.Name.IndexOf(RasEntryGuard.DeviceTokenFor(protocol), StringComparison.OrdinalIgnoreCase) >= 0);
 
 
             // Create new ras connection entry for VPN connection
@@ -212,19 +212,8 @@ namespace Ikev2VPN.Common
                     break;
                 }
             }
-            //Check the Vpn Type
-            if (protocol.Equals("SSTP"))
-            {
-                vpnConnectionInfo = RasEntry.CreateVpnEntry(Global.APP_NAME, ipAddress, RasVpnStrategy.SstpFirst, rasDevice, true);
-            }
-            else if (protocol.Equals("PPTP"))
-            {
-                vpnConnectionInfo = RasEntry.CreateVpnEntry(Global.APP_NAME, ipAddress, RasVpnStrategy.PptpFirst, rasDevice, true);
-            }
-            else if (protocol.Equals("L2TP"))
-            {
-                vpnConnectionInfo = RasEntry.CreateVpnEntry(Global.APP_NAME, ipAddress, RasVpnStrategy.L2tpFirst, rasDevice, true);
-            }
+            //Check the Vpn Type: the strategy RasEntryGuard checks the entry against before a dial
+            vpnConnectionInfo = RasEntry.CreateVpnEntry(Global.APP_NAME, ipAddress, RasEntryGuard.StrategyFor(protocol), rasDevice, true);
 
 
             // Required Settings

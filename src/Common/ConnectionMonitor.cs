@@ -210,6 +210,15 @@ namespace Ikev2VPN.Common
             _ovpnStateAt = DateTime.UtcNow;
         }
 
+        /// <summary>
+        /// Reports the state of the OpenVPN engine that OpenVpnRouteSession runs, so OpenVpnState
+        /// tells the same state as that session; a state that did not change is not logged again.
+        /// </summary>
+        public static void NoteOpenVpnState(OvpnState s, string why)
+        {
+            if (_ovpnState != s) SetOvpn(s, why);
+        }
+
         static void OnOvpnLine(Process p, string line)
         {
             if (line == null || !ReferenceEquals(_ovpn, p)) return;

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Ikev2VPN.Common;
@@ -17,6 +20,13 @@ namespace Ikev2VPN.Views
         /// protocol's fastest server.
         /// </summary>
         private ServerModel pickedServer;
+        private CancellationTokenSource connectCts;
+        private Loading loading;
+        private bool showingDnsSwitch;
+        /// <summary>
+        /// The auto-connect server is dialed once per launch, not each time the page shows again.
+        /// </summary>
+        private static bool autoConnectTried;
 
         /// <summary>
         /// True from the start button's click until the tunnel is up, fails or is cancelled.
@@ -38,6 +48,14 @@ namespace Ikev2VPN.Views
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             ShowServer();
+            RefreshState();
+            ShowNotice();
+            AutoConnectOnLaunch();
+        }
+
+        private static string Text(string key)
+        {
+            return (string)Application.Current.Resources[key];
         }
 
         private void CbProtocol_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -81,13 +99,170 @@ namespace Ikev2VPN.Views
             }
         }
 
-        private void BtnStart_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Connects when disconnected and disconnects when connected; AiGlobals clicks it to
+        /// disconnect.
+        /// </summary>
+        private async void BtnStart_Click(object sender, RoutedEventArgs e)
         {
-            // Connecting and disconnecting come with the connection work (VPN, Global.vpnAdapter).
+            if (IsConnectingNow) return;
+            if (Global.IsConnected) await Disconnect();
+            else await Connect(CurrentServer());
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
         {
+            if (connectCts != null) connectCts.Cancel();
+        }
+
+        private void SetConnecting(bool connecting)
+        {
+            IsConnectingNow = connecting;
+            btnStart.IsEnabled = !connecting;
+            cbProtocol.IsEnabled = !connecting;
+            btnServer.IsEnabled = !connecting;
+            btnCancel.Visibility = connecting ? Visibility.Visible : Visibility.Collapsed;
+            if (connecting)
+            {
+                loading = new Loading(mainForm);
+                loading.Show();
+            }
+            else if (loading != null)
+            {
+                loading.Close();
+                loading = null;
+            }
+        }
+
+        private async Task Connect(ServerModel server)
+        {
+            SetConnecting(true);
+            tbStatus.Text = Text("text_connecting");
+            connectCts = new CancellationTokenSource();
+            CancellationToken ct = connectCts.Token;
+            string protocol = Global.selectedProtocol;
+            // The API names the server and hands out the VPN account; the dial runs off the UI
+            // thread.
+            VPN vpn = await Task.Run(() => VPN.Prepare(protocol, server));
+            bool ok = false;
+            if (vpn != null && !ct.IsCancellationRequested)
+            {
+                Global.vpnAdapter = vpn;
+                vpn.Dropped += () => Dispatcher.BeginInvoke((Action)(() => ShowEnded(vpn.Failure)));
+                ok = await Task.Run(() => vpn.ConnectAsync(ct));
+            }
+            SetConnecting(false);
+            if (ok) RefreshState();
+            else if (ct.IsCancellationRequested) ShowEnded(null);
+            else ShowEnded(vpn == null ? "" : vpn.Failure);
+        }
+
+        private async Task Disconnect()
+        {
+            btnStart.IsEnabled = false;
+            VPN vpn = Global.vpnAdapter;
+            await Task.Run(() => vpn.Disconnect());
+            btnStart.IsEnabled = true;
+            ShowEnded(null);
+        }
+
+        /// <summary>
+        /// Disconnected, with the reason when the connect failed or the connection dropped.
+        /// </summary>
+        private void ShowEnded(string failure)
+        {
+            btnStart.Content = Text("text_connect");
+            tbStatus.Text = failure == null ? Text("text_disconnected") : Text("text_connect_fail") + " " + failure;
+            ShowDnsProtection();
+        }
+
+        /// <summary>
+        /// Brings the page in step with the connection; MainWindow calls it on each tick of
+        /// ConnectionMonitor.
+        /// </summary>
+        public void RefreshState()
+        {
+            if (!IsConnectingNow)
+            {
+                btnStart.Content = Text(Global.IsConnected ? "text_disconnect" : "text_connect");
+                if (Global.IsConnected)
+                    tbStatus.Text = Text(Global.vpnAdapter.IsReconnecting ? "text_reconnecting" : "text_connected");
+            }
+            ShowDnsProtection();
+        }
+
+        private void ShowDnsProtection()
+        {
+            showingDnsSwitch = true;
+            cbDnsProtect.IsChecked = DnsProtectionManager.IsProtectionWanted;
+            // The server's "off" policy keeps protection off, so the switch is not offered.
+            cbDnsProtect.IsEnabled = Global.dnsProtectPolicy != "off";
+            showingDnsSwitch = false;
+            tbDnsStatus.Text = Text("text_dns_" + DnsProtectionManager.CurrentStatus());
+        }
+
+        private async void CbDnsProtect_Changed(object sender, RoutedEventArgs e)
+        {
+            if (showingDnsSwitch) return;
+            DnsProtectionManager.IsProtectionWanted = cbDnsProtect.IsChecked == true;
+            await Task.Run(() => DnsProtectionManager.SyncWithConnection());
+            ShowDnsProtection();
+        }
+
+        /// <summary>
+        /// A new notice shows once; its id is kept as NOTICE_ID, which IntroView compares the next
+        /// notices with.
+        /// </summary>
+        private void ShowNotice()
+        {
+            NoticeModel notice = Global.noticeModel;
+            if (!Global.isNewNotice || notice == null) return;
+            Global.isNewNotice = false;
+            RegistryTools.SaveSetting(Global.APP_NAME, "NOTICE_ID", notice.Id);
+
+            ConfirmDialog dialog = new ConfirmDialog(mainForm);
+            dialog.Message = NoticeText(notice);
+            dialog.Type = ConfirmDialog.AlertType.ALERT;
+            dialog.BtnConfirmVisible = true;
+            dialog.btnConfirm.Click += (s, a) =>
+            {
+                dialog.Hide();
+            };
+            dialog.Show();
+        }
+
+        /// <summary>
+        /// The notice in the user's language, else in whichever language it has.
+        /// </summary>
+        private static string NoticeText(NoticeModel notice)
+        {
+            string lang = Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName;
+            string text = lang == "ko" ? notice.Content_ko : lang == "zh" ? notice.Content_zh : notice.Content_en;
+            if (string.IsNullOrEmpty(text)) text = notice.Content_en;
+            if (string.IsNullOrEmpty(text)) text = notice.Content_ko;
+            if (string.IsNullOrEmpty(text)) text = notice.Content_zh;
+            return text ?? "";
+        }
+
+        /// <summary>
+        /// ServerListView saves the server to connect to on launch; it is dialed when the page
+        /// first opens.
+        /// </summary>
+        private void AutoConnectOnLaunch()
+        {
+            if (autoConnectTried) return;
+            autoConnectTried = true;
+            if ((string)RegistryTools.GetSetting(Global.APP_NAME, "AutoConnectEnabled", "false") != "true") return;
+            string protocol = (string)RegistryTools.GetSetting(Global.APP_NAME, "AutoConnectProtocol", "");
+            string name = (string)RegistryTools.GetSetting(Global.APP_NAME, "AutoConnectServerName", "");
+            ServerModel server = VPN.ServerList(protocol).Find(s => s.Name == name);
+            if (server == null || Global.IsConnected) return;
+
+            cbProtocol.SelectedItem = protocol;
+            pickedServer = server;
+            Global.isAutoServer = server.Id == 0;
+            ShowServer();
+            BtnStart_Click(btnStart, new RoutedEventArgs());
         }
     }
 }
