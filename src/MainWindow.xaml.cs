@@ -50,6 +50,7 @@ namespace Ikev2VPN
             Task.Run(() =>
             {
                 try { vpn.Disconnect(); } catch { }
+                VpnClient.Proxy.RemoveProxy();
                 DnsProtectionManager.SyncWithConnection();
                 DnsGuard.ClearBeat();
             }).Wait(15000);
@@ -107,6 +108,12 @@ namespace Ikev2VPN
         {
             HideSideMenu();
             mainFrame.Navigate(new ChangePasswordView(this));
+        }
+
+        private void MenuLanHosts_Click(object sender, RoutedEventArgs e)
+        {
+            HideSideMenu();
+            new LanHostsWindow(this).ShowDialog();
         }
 
         private void MenuWebPage_Click(object sender, RoutedEventArgs e)

@@ -9,6 +9,7 @@ using Ikev2VPN.Models;
 using Ikev2VPN.Rest;
 using Ikev2VPN.Rest.request;
 using Ikev2VPN.Rest.response;
+using Ikev2VPN.V2ray;
 using Ikev2VPN.Views;
 
 namespace Ikev2VPN.Common
@@ -16,11 +17,13 @@ namespace Ikev2VPN.Common
     /// <summary>
     /// The connection adapter held in Global.vpnAdapter: one connection with the details the API
     /// handed out for it. IKEv2, SSTP, L2TP and PPTP go through the Windows dialer (VpnClient),
-    /// OpenVPN through OpenVpnRouteSession. Global.IsConnected follows its state.
+    /// OpenVPN through OpenVpnRouteSession, V2Ray through the engine (Global.singBox) and the
+    /// system proxy. Global.IsConnected follows its state.
     /// </summary>
     public class VPN
     {
         private const int DIAL_TIMEOUT_MS = 90000;
+        private const int V2RAY_CHECK_MS = 60000;
 
         public string Protocol { get; }
         public string ServerName { get; }
@@ -31,10 +34,12 @@ namespace Ikev2VPN.Common
         public string UserName { get; }
         public string Password { get; }
         /// <summary>
-        /// OpenVPN: the full path of the server's .ovpn file.
+        /// OpenVPN: the full path of the server's .ovpn file. V2Ray: the server's outbound.
         /// </summary>
         public string Config { get; }
         public string ServerIp { get; set; }
+        public int V2Port { get; set; }
+        public string V2Dns { get; set; }
         /// <summary>
         /// Why the last connect failed or the connection ended, for the user and the log.
         /// </summary>
@@ -55,6 +60,7 @@ namespace Ikev2VPN.Common
         private TaskCompletionSource<bool> dial;
         private OpenVpnRouteSession ovpn;
         private volatile bool up, stopping;
+        private readonly Stopwatch sinceV2rayCheck = new Stopwatch();
 
         public VPN(string protocol, string serverName, string host, string userName, string password, string config)
         {
@@ -147,16 +153,16 @@ namespace Ikev2VPN.Common
             {
                 string host = string.IsNullOrEmpty(check.Vpn_smart_match_hostname) ? check.Vpn_smart_match_ip : check.Vpn_smart_match_hostname;
                 return new VPN(protocol, check.Vpn_smart_match_name, host, check.Vpn_username, check.Vpn_password,
-                    OvpnFile(protocol, check.Vpn_smart_match_id, check.Vpn_smart_match_config))
-                { ServerIp = check.Vpn_smart_match_ip };
+                    protocol == Global.PROTOCOL_V2RAY ? check.Vpn_smart_match_v2config : OvpnFile(protocol, check.Vpn_smart_match_id, check.Vpn_smart_match_config))
+                { ServerIp = check.Vpn_smart_match_ip, V2Port = check.Vpn_smart_match_v2port, V2Dns = check.Vpn_smart_match_v2dns };
             }
 
             if (auto) return null;
             StartVpnResponse start = rest.StartVpn(new StartVpnRequest());
             if (start == null || start.Result != 200) return null;
             return new VPN(protocol, server.Name, server.Hostdomain, start.Vpn_username, start.Vpn_password,
-                OvpnFile(protocol, server.Id, server.Config))
-            { ServerIp = server.Hostip };
+                protocol == Global.PROTOCOL_V2RAY ? server.V2Config : OvpnFile(protocol, server.Id, server.Config))
+            { ServerIp = server.Hostip, V2Port = server.V2Port };
         }
 
         /// <summary>
@@ -187,6 +193,7 @@ namespace Ikev2VPN.Common
             try
             {
                 if (Protocol == Global.PROTOCOL_OPENVPN) ok = await ConnectOpenVpnAsync(ct);
+                else if (Protocol == Global.PROTOCOL_V2RAY) ok = await ConnectV2RayAsync(ct);
                 else ok = await ConnectRasAsync(ct);
             }
             catch (Exception ex)
@@ -208,7 +215,8 @@ namespace Ikev2VPN.Common
         }
 
         /// <summary>
-        /// The user's disconnect: ends the tunnel and tells the API.
+        /// The user's disconnect: ends the tunnel and tells the API (V2Ray's connection log is
+        /// closed with the tunnel).
         /// </summary>
         public void Disconnect()
         {
@@ -218,7 +226,7 @@ namespace Ikev2VPN.Common
             up = false;
             StopTunnel();
             SetConnected(false);
-            if (wasUp) RestService.Instance.DisconnectVPN(new LogOutRequest());
+            if (wasUp && Protocol != Global.PROTOCOL_V2RAY) RestService.Instance.DisconnectVPN(new LogOutRequest());
             ConnectionMonitor.Log("disconnected " + Protocol);
         }
 
@@ -234,6 +242,11 @@ namespace Ikev2VPN.Common
                 else if (ovpn.IsReady) ConnectionMonitor.NoteOpenVpnState(ConnectionMonitor.OvpnState.Connected, "ready");
                 if (!ovpn.IsRunning) Lost(ovpn.Failure);
                 else if (!ovpn.IsReady) ovpn.RequestCheck();
+            }
+            else if (Protocol == Global.PROTOCOL_V2RAY)
+            {
+                if (!Global.singBox.IsRunning) Lost("the V2Ray engine ended");
+                else if (sinceV2rayCheck.ElapsedMilliseconds > V2RAY_CHECK_MS) CheckV2rayLog();
             }
             else if (ConnectionMonitor.IsRasConnected(Global.APP_NAME) == false && !RasClient.isConnected())
             {
@@ -264,12 +277,21 @@ namespace Ikev2VPN.Common
 
         private void StopTunnel()
         {
-            if (ovpn != null)
+            if (Protocol == Global.PROTOCOL_OPENVPN)
             {
+                if (ovpn == null) return;
                 ovpn.Stop();
                 ConnectionMonitor.ForgetOpenVpn();
             }
-            else if (RasClient != null && Protocol != Global.PROTOCOL_OPENVPN)
+            else if (Protocol == Global.PROTOCOL_V2RAY)
+            {
+                VpnClient.Proxy.RemoveProxy();
+                Global.singBox.Stop();
+                string id = Global.v2rayActID;
+                Global.v2rayActID = "";
+                if (!string.IsNullOrEmpty(id)) RestService.Instance.DisconnectV2ray(new DisconnectV2rayRequest { acctuniqueid = id });
+            }
+            else if (RasClient != null)
             {
                 RasClient.DisConnect();
             }
@@ -374,6 +396,61 @@ namespace Ikev2VPN.Common
             }
             ConnectionMonitor.NoteOpenVpnState(ConnectionMonitor.OvpnState.Connected, "ready");
             return true;
+        }
+    
+        // ---------------- V2Ray ----------------
+
+        /// <summary>
+        /// Engine up with the server's outbound and the office names, the system proxy on its
+        /// local inbound, then the connection logged with the API (its id kept in
+        /// Global.v2rayActID).
+        /// </summary>
+        private async Task<bool> ConnectV2RayAsync(CancellationToken ct)
+        {
+            // Office names are looked up while the system proxy is still the user's.
+            LanHosts.Refresh(3000);
+            SingBoxManager engine = Global.singBox;
+            if (!engine.Start(Config, V2Port, V2Dns, LanHosts.Entries()))
+            {
+                Failure = engine.Failure;
+                return false;
+            }
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!engine.IsListening())
+            {
+                if (ct.IsCancellationRequested) return false;
+                if (!engine.IsRunning || sw.ElapsedMilliseconds > DIAL_TIMEOUT_MS)
+                {
+                    string[] log = SingBoxManager.RecentLog.ToArray();
+                    Failure = "The V2Ray engine ended: " + (log.Length > 0 ? log[log.Length - 1] : "");
+                    ReportFailed();
+                    return false;
+                }
+                await Task.Delay(200);
+            }
+            VpnClient.Proxy.SetProxy("127.0.0.1:" + engine.LocalPort);
+            AddConnectionResponse added = RestService.Instance.AddV2rayLog(new AddConnectionRequest
+            {
+                server_ip = ServerIp ?? Host,
+                request_id = Guid.NewGuid().ToString("N")
+            });
+            Global.v2rayActID = added != null && added.Result == 200 ? added.Acctuniqueid ?? "" : "";
+            sinceV2rayCheck.Restart();
+            return true;
+        }
+
+        /// <summary>
+        /// Tells the API the logged connection is still in use; a reply other than 200 means the
+        /// API no longer accepts it (account ended or used elsewhere), which ends the connection.
+        /// No reply leaves it be.
+        /// </summary>
+        private void CheckV2rayLog()
+        {
+            sinceV2rayCheck.Restart();
+            string id = Global.v2rayActID;
+            if (string.IsNullOrEmpty(id)) return;
+            CheckConnectionResponse check = RestService.Instance.CheckV2rayLog(new CheckConnectionRequest { acctuniqueid = id });
+            if (check != null && check.Result != 200) Lost("the server ended the V2Ray connection (" + check.Result + ")");
         }
     }
 }

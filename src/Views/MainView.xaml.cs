@@ -172,6 +172,8 @@ namespace Ikev2VPN.Views
         private void ShowEnded(string failure)
         {
             btnStart.Content = Text("text_connect");
+            cbProtocol.IsEnabled = true;
+            btnServer.IsEnabled = true;
             tbStatus.Text = failure == null ? Text("text_disconnected") : Text("text_connect_fail") + " " + failure;
             ShowDnsProtection();
         }
@@ -182,6 +184,9 @@ namespace Ikev2VPN.Views
         /// </summary>
         public void RefreshState()
         {
+            // The protocol and server stay as they are while a connection uses them.
+            cbProtocol.IsEnabled = !IsConnectingNow && !Global.IsConnected;
+            btnServer.IsEnabled = cbProtocol.IsEnabled;
             if (!IsConnectingNow)
             {
                 btnStart.Content = Text(Global.IsConnected ? "text_disconnect" : "text_connect");
@@ -204,8 +209,14 @@ namespace Ikev2VPN.Views
         private async void CbDnsProtect_Changed(object sender, RoutedEventArgs e)
         {
             if (showingDnsSwitch) return;
-            DnsProtectionManager.IsProtectionWanted = cbDnsProtect.IsChecked == true;
-            await Task.Run(() => DnsProtectionManager.SyncWithConnection());
+            bool wanted = cbDnsProtect.IsChecked == true;
+            DnsProtectionManager.IsProtectionWanted = wanted;
+            // Turned on while connected it applies at once; turned off it restores at once.
+            await Task.Run(() =>
+            {
+                if (!wanted) DnsProtectionManager.Disable();
+                else if (Global.IsConnected) DnsProtectionManager.Enable();
+            });
             ShowDnsProtection();
         }
 
