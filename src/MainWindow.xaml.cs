@@ -1,5 +1,7 @@
 using System;
 using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Navigation;
@@ -140,6 +142,56 @@ namespace Ikev2VPN
             Properties.Settings.Default.Save();
             IsEnabled = true;
             mainFrame.Navigate(new IntroView(this));
+        }
+
+        /// <summary>
+        /// Basic repair, from the repair menu and the AI chat: checks and resets the Windows
+        /// connection settings in one go, then uploads the on-site report under a diag code that
+        /// the user is shown with the result. A reboot is recommended afterwards.
+        /// </summary>
+        public async void StartBasicRepair()
+        {
+            string code = "B-" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
+            SimpleDialog progress = new SimpleDialog(this);
+            progress.Message = AiGlobals.L("正在修复…", "수리 중입니다…", "Repairing…");
+            progress.Type = SimpleDialog.AlertType.ALERT;
+            progress.Show();
+
+            // The repairs reset what a live tunnel uses, so it is ended first.
+            await AiGlobals.DisconnectViaUiAsync();
+            DiagUploader.Result upload = await Task.Run(() =>
+            {
+                var done = new StringBuilder();
+                done.AppendLine("[Basic repair]");
+                done.AppendLine("  " + TitanCleanup.Run("basic-repair"));
+                done.AppendLine(ConnProxy.Clean("basic-repair"));
+                done.AppendLine("  " + RasEntryGuard.RemoveOurEntries("basic-repair"));
+                int heal = DnsProtectionManager.HealLeftoverWhenAppClosed();
+                DnsGuard.RecordHeal(heal, "basic-repair " + code);
+                done.AppendLine("  dns heal " + heal);
+                try { NetworkHealer.ResetWanMiniport(); done.AppendLine("  wan miniports restarted"); }
+                catch (Exception ex) { done.AppendLine("  wan miniports: " + ex.Message); }
+                DnsProtectionManager.FlushDns();
+
+                string report = NetworkHealer.BuildDiagReport(code) + done;
+                string dnsState = DnsProtectionManager.CurrentStatus().ToString();
+                return DiagUploader.Upload(AiGlobals.UserName, code, report, dnsState,
+                    (i, n) => Dispatcher.BeginInvoke((Action)(() => progress.textMessage.Text =
+                        AiGlobals.L("正在上传诊断报告", "진단 리포트 올리는 중", "Uploading the report") + " (" + i + "/" + n + ")…")),
+                    CancellationToken.None);
+            });
+            progress.Hide();
+
+            SimpleDialog result = new SimpleDialog(this);
+            result.Message = AiGlobals.L("诊断代码：", "진단 코드: ", "Diag code: ") + code + Environment.NewLine
+                + (upload.Ok ? AiGlobals.L("修复完成，报告已上传。", "수리를 마쳤고 리포트를 올렸습니다.", "Repair done; the report was uploaded.")
+                             : AiGlobals.L("修复完成，但报告上传失败。", "수리를 마쳤지만 리포트를 올리지 못했습니다.", "Repair done, but the report could not be uploaded."))
+                + Environment.NewLine + AiGlobals.L("建议重启电脑。联系客服时请告知此代码。", "PC 를 재부팅해 주세요. 상담 시 이 코드를 알려 주세요.",
+                                                    "Please restart the PC. Give this code to support if you contact them.");
+            result.Type = upload.Ok ? SimpleDialog.AlertType.SUCCESS : SimpleDialog.AlertType.WARNING;
+            result.BtnConfirmVisible = true;
+            result.btnConfirm.Click += (s, a) => result.Hide();
+            result.Show();
         }
 
         /// <summary>

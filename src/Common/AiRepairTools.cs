@@ -153,7 +153,7 @@ namespace Ikev2VPN.Common {
                     case "flush_dns": data = RunFlushDns(ct); break;
                     case "clear_titan_leftovers": data = RunClearTitanLeftovers(); break;
                     case "reset_vpn_entry": {
-                        bool reset = RasEntryGuard.RemoveOurEntries("ai-repair");
+                        string reset = RasEntryGuard.RemoveOurEntries("ai-repair");
                         data = new JObject { ["result"] = reset, ["entry_after"] = RasEntryGuard.Describe() };
                         break;
                     }
