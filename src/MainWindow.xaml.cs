@@ -20,6 +20,7 @@ namespace Ikev2VPN
     public partial class MainWindow : Window
     {
         private const string RUN_KEY = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private bool pendingChatChecked;
 
         public MainWindow()
         {
@@ -86,6 +87,12 @@ namespace Ikev2VPN
             bool signedIn = !(e.Content is IntroView) && !(e.Content is LoginView);
             btnMenu.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
             HideSideMenu();
+            // An AI chat that scheduled a reboot goes on once the user is signed in again.
+            if (e.Content is MainView && !pendingChatChecked)
+            {
+                pendingChatChecked = true;
+                AiRepairWindow.ResumePending(this);
+            }
         }
 
         private void BtnMenu_Click(object sender, RoutedEventArgs e)
@@ -116,6 +123,12 @@ namespace Ikev2VPN
         {
             HideSideMenu();
             new LanHostsWindow(this).ShowDialog();
+        }
+
+        private void MenuRepair_Click(object sender, RoutedEventArgs e)
+        {
+            HideSideMenu();
+            new RepairMenuWindow(this).ShowDialog();
         }
 
         private void MenuWebPage_Click(object sender, RoutedEventArgs e)
