@@ -125,6 +125,10 @@ namespace Ikev2VPN.Views
             if (connecting)
             {
                 loading = new Loading(mainForm);
+                // Near the top of the window, so the cancel button stays in reach.
+                loading.WindowStartupLocation = WindowStartupLocation.Manual;
+                loading.Left = mainForm.Left + (mainForm.ActualWidth - 240) / 2;
+                loading.Top = mainForm.Top + 60;
                 loading.Show();
             }
             else if (loading != null)
