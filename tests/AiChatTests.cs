@@ -104,7 +104,7 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void Failover_skips_gateway_errors_and_non_json_then_starts_from_the_good_origin()
+        public async Task Failover_skips_gateway_errors_and_non_json_then_starts_from_the_good_origin()
         {
             using (var gateway = new Origin(502, "bad gateway"))
             using (var html = new Origin(200, "<html>maintenance</html>"))
@@ -112,29 +112,29 @@ namespace Ikev2VPN.Tests
             using (var timeout = new Origin(504, ""))
             {
                 AiChatHttpClient client = Client(gateway, html, good, timeout);
-                JObject terms = client.GetTermsAsync("demo@example.com", CancellationToken.None).Result;
+                JObject terms = await client.GetTermsAsync("demo@example.com", CancellationToken.None);
                 Assert.Equal("t", (string)terms["terms"]);
                 Assert.Equal(new[] { 1, 1, 1, 0 }, new[] { gateway.Hits, html.Hits, good.Hits, timeout.Hits });
 
                 // The next request begins at the origin that answered last.
-                client.StartSessionAsync(new JObject(), CancellationToken.None).Wait();
+                await client.StartSessionAsync(new JObject(), CancellationToken.None);
                 Assert.Equal(new[] { 1, 1, 2, 0 }, new[] { gateway.Hits, html.Hits, good.Hits, timeout.Hits });
             }
         }
 
         [Fact]
-        public void Json_replies_carry_the_http_status()
+        public async Task Json_replies_carry_the_http_status()
         {
             using (var denied = new Origin(403, "{\"message\":\"denied\"}"))
             using (var own = new Origin(200, "{\"http_status\":409}"))
             {
-                Assert.Equal(403, (int)Client(denied).StartSessionAsync(new JObject(), CancellationToken.None).Result["http_status"]);
-                Assert.Equal(409, (int)Client(own).StartSessionAsync(new JObject(), CancellationToken.None).Result["http_status"]);
+                Assert.Equal(403, (int)(await Client(denied).StartSessionAsync(new JObject(), CancellationToken.None))["http_status"]);
+                Assert.Equal(409, (int)(await Client(own).StartSessionAsync(new JObject(), CancellationToken.None))["http_status"]);
             }
         }
 
         [Fact]
-        public void Say_and_step_do_not_fail_over_after_a_timeout()
+        public async Task Say_and_step_do_not_fail_over_after_a_timeout()
         {
             using (var slow = new Origin(200, "{}", 3000))
             using (var good = new Origin(200, "{\"step_id\":2}"))
@@ -146,25 +146,24 @@ namespace Ikev2VPN.Tests
                 typeof(AiChatHttpClient).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(client, new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(1) });
 
-                var say = Assert.Throws<AggregateException>(() => client.SendSayAsync(new JObject(), CancellationToken.None).Wait());
-                Assert.IsType<TimeoutException>(say.InnerException);
-                Assert.Throws<AggregateException>(() => client.SendStepAsync(new JObject(), CancellationToken.None).Wait());
+                await Assert.ThrowsAsync<TimeoutException>(() => client.SendSayAsync(new JObject(), CancellationToken.None));
+                await Assert.ThrowsAsync<TimeoutException>(() => client.SendStepAsync(new JObject(), CancellationToken.None));
                 Assert.Equal(0, good.Hits);
 
                 // A poll that times out goes on to the next origin.
-                Assert.Equal(2, (int)client.PollAsync("c", "tok", 1, 0, CancellationToken.None).Result["step_id"]);
+                Assert.Equal(2, (int)(await client.PollAsync("c", "tok", 1, 0, CancellationToken.None))["step_id"]);
                 Assert.Equal(1, good.Hits);
             }
         }
 
         [Fact]
-        public void Poll_and_resume_send_the_session_token_in_the_header()
+        public async Task Poll_and_resume_send_the_session_token_in_the_header()
         {
             using (var origin = new Origin(200, "{}"))
             {
                 AiChatHttpClient client = Client(origin);
-                client.PollAsync("code-1", "token-1", 7, 3, CancellationToken.None).Wait();
-                client.ResumeSessionAsync("code-1", "token-2").Wait();
+                await client.PollAsync("code-1", "token-1", 7, 3, CancellationToken.None);
+                await client.ResumeSessionAsync("code-1", "token-2");
                 Assert.Equal(new[] { "token-1", "token-2" }, origin.Tokens);
                 Assert.Contains("step_id=7&after_seq=3", origin.Requests[0]);
                 Assert.DoesNotContain("token", origin.Requests[0] + origin.Requests[1]);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using DotRas;
 using Ikev2VPN.Common;
 using Ikev2VPN.Models;
@@ -42,13 +43,13 @@ namespace Ikev2VPN.Tests
         [Theory]
         [InlineData(Global.PROTOCOL_IKEV2, RasVpnStrategy.IkeV2Only, "(IKEv2)")]
         [InlineData(Global.PROTOCOL_L2TP, RasVpnStrategy.L2tpOnly, "(L2TP)")]
-        public void Ras_connect_then_disconnect(string protocol, RasVpnStrategy strategy, string device)
+        public async Task Ras_connect_then_disconnect(string protocol, RasVpnStrategy strategy, string device)
         {
             var vpn = new VPN(protocol, "Seoul 01", "kr1.vpn-service.example", "demo-vpn", "demo-vpn-secret", "");
             Global.vpnAdapter = vpn;
 
             // The L2TP dial only goes through with the pre-shared key stored on the entry.
-            Assert.True(vpn.ConnectAsync(CancellationToken.None).Result, vpn.Failure);
+            Assert.True(await vpn.ConnectAsync(CancellationToken.None), vpn.Failure);
             Assert.True(Global.IsConnected);
             RasEntry entry = OurEntry();
             Assert.Equal(strategy, entry.VpnStrategy);
@@ -62,12 +63,12 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void Cancelled_connect_leaves_nothing_dialed()
+        public async Task Cancelled_connect_leaves_nothing_dialed()
         {
             var vpn = new VPN(Global.PROTOCOL_SSTP, "Seoul 01", "kr1.vpn-service.example", "demo-vpn", "x", "");
-            Assert.False(vpn.ConnectAsync(new CancellationToken(true)).Result);
+            Assert.False(await vpn.ConnectAsync(new CancellationToken(true)));
             Assert.False(Global.IsConnected);
-            Thread.Sleep(200);
+            await Task.Delay(200);
             Assert.Empty(RasConnection.GetActiveConnections());
         }
 

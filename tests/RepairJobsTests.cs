@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Ikev2VPN.Common;
 using Ikev2VPN.Rest;
 using Newtonsoft.Json.Linq;
@@ -46,9 +47,9 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void Ai_report_tool_cuts_the_lan_names_section()
+        public async Task Ai_report_tool_cuts_the_lan_names_section()
         {
-            var result = AiRepairTools.ExecuteAsync(2, "titan_report", 0, null, "", "").Result;
+            var result = await AiRepairTools.ExecuteAsync(2, "titan_report", 0, null, "", "");
             Assert.Equal(0, result.ExitCode);
             string report = (string)JObject.Parse(result.OutputJson)["report"];
             Assert.Contains("[DNS]", report);
@@ -57,13 +58,13 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void Ai_tools_refuse_what_the_mode_or_the_risk_does_not_allow()
+        public async Task Ai_tools_refuse_what_the_mode_or_the_risk_does_not_allow()
         {
-            var notInMode = AiRepairTools.ExecuteAsync(3, "reset_vpn_entry", 1, null, "", "").Result;
+            var notInMode = await AiRepairTools.ExecuteAsync(3, "reset_vpn_entry", 1, null, "", "");
             Assert.Equal(403, notInMode.ExitCode);
             Assert.Equal("tool_not_in_client_whitelist", (string)JObject.Parse(notInMode.OutputJson)["error"]);
 
-            var understated = AiRepairTools.ExecuteAsync(2, "reboot_pc", 1, null, "", "").Result;
+            var understated = await AiRepairTools.ExecuteAsync(2, "reboot_pc", 1, null, "", "");
             Assert.Equal(403, understated.ExitCode);
             Assert.Equal("risk_mismatch", (string)JObject.Parse(understated.OutputJson)["error"]);
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Ikev2VPN.Common;
 using Ikev2VPN.Models;
 using Ikev2VPN.Rest;
@@ -25,7 +26,8 @@ namespace Ikev2VPN.Tests
         public V2RayJobsTests()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-            File.SetUnixFileMode(SingBoxManager.EnginePath(), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            // The stand-in is a script; the copy beside the program must be executable.
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(SingBoxManager.EnginePath(), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
         public void Dispose()
@@ -56,7 +58,7 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void V2Ray_connect_logs_the_connection_and_disconnect_ends_it()
+        public async Task V2Ray_connect_logs_the_connection_and_disconnect_ends_it()
         {
             RestService.Instance.GetSession();
             RestService.Instance.Login(new LoginRequest { login_email = "demo@example.com", login_password = "Demo1234!" });
@@ -65,7 +67,7 @@ namespace Ikev2VPN.Tests
             Assert.Equal("1.1.1.1", vpn.V2Dns);
             Global.vpnAdapter = vpn;
 
-            Assert.True(vpn.ConnectAsync(CancellationToken.None).Result, vpn.Failure);
+            Assert.True(await vpn.ConnectAsync(CancellationToken.None), vpn.Failure);
             Assert.True(Global.IsConnected);
             Assert.True(Global.singBox.IsRunning);
             string id = Global.v2rayActID;
@@ -83,7 +85,7 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void Engine_ending_by_itself_is_a_drop()
+        public async Task Engine_ending_by_itself_is_a_drop()
         {
             RestService.Instance.GetSession();
             RestService.Instance.Login(new LoginRequest { login_email = "demo@example.com", login_password = "Demo1234!" });
@@ -91,7 +93,7 @@ namespace Ikev2VPN.Tests
             Global.vpnAdapter = vpn;
             bool dropped = false;
             vpn.Dropped += () => dropped = true;
-            Assert.True(vpn.ConnectAsync(CancellationToken.None).Result, vpn.Failure);
+            Assert.True(await vpn.ConnectAsync(CancellationToken.None), vpn.Failure);
 
             Global.singBox.Stop();
             vpn.CheckState();

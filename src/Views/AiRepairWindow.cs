@@ -248,7 +248,7 @@ namespace Ikev2VPN.Views
             }
             if (string.IsNullOrEmpty(_password.Password))
             {
-                _host.ShowNoticeDialog(this, _host.PasswordLabel);
+                _host.ShowNoticeDialog(this, _host.L("请输入账号密码。", "비밀번호를 입력해 주세요.", "Please enter your password."));
                 return;
             }
             _btnStart.IsEnabled = false;
@@ -302,11 +302,13 @@ namespace Ikev2VPN.Views
         {
             _status.Text = _host.L("正在恢复上次的 AI 对话…", "이전 AI 상담을 이어 가는 중…", "Resuming the earlier AI chat…");
             JObject r = await Call(() => _client.ResumeSessionAsync(code, token));
+            // Unreachable: the saved session stays for the next start.
+            if (r == null) return;
             if (Http(r) != 200)
             {
                 // The session is gone on the server, so it is not tried again at the next start.
                 _host.ClearPendingRebootSession();
-                if (r != null) Close();
+                Close();
                 return;
             }
             if (r["mode"] != null) { _mode = (int)r["mode"]; ShowMode(); }

@@ -248,10 +248,13 @@ namespace DotRas
 
         public event EventHandler<RasConnectionEventArgs> Connected;
         public event EventHandler<RasConnectionEventArgs> Disconnected;
+        // Subscribed to by the program; this stand-in has no errors, bandwidth changes or disposal to report.
+#pragma warning disable CS0067
         public event EventHandler<System.IO.ErrorEventArgs> Error;
         public event EventHandler<EventArgs> BandwidthAdded;
         public event EventHandler<EventArgs> BandwidthRemoved;
         public event EventHandler<EventArgs> Disposed;
+#pragma warning restore CS0067
 
         private bool _enabled;
 
