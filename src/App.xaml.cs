@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using System.Windows;
 using Ikev2VPN.Common;
@@ -12,6 +13,9 @@ namespace Ikev2VPN
     {
         private void Application_Startup(object sender, StartupEventArgs e)
         {
+            // Started with Windows the current folder is the system's; the program's files are
+            // read and written relative to its own folder.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             // DNS settings a crashed run left protected are put back before anything connects.
             Task.Run(() => DnsProtectionManager.HealLeftoverOnStartup());
             MainWindow window = new MainWindow();

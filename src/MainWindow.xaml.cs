@@ -87,6 +87,10 @@ namespace Ikev2VPN
             bool signedIn = !(e.Content is IntroView) && !(e.Content is LoginView);
             btnMenu.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
             HideSideMenu();
+            // The start, login and main pages begin a new history: going back from them would run
+            // the start-up again or return to a signed-out session.
+            if (e.Content is IntroView || e.Content is LoginView || e.Content is MainView)
+                while (mainFrame.CanGoBack) mainFrame.RemoveBackEntry();
             // An AI chat that scheduled a reboot goes on once the user is signed in again.
             if (e.Content is MainView && !pendingChatChecked)
             {

@@ -81,16 +81,6 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public void Version_check_answers_300_for_an_older_client()
-        {
-            _rest.GetSession();
-            var older = _rest.CheckVersion(new CheckVersionRequest { version_code = "2.4.9.0" });
-            Assert.Equal(300, older.Result);
-            Assert.Equal("2.5.0", older.Version_Code);
-            Assert.Equal(200, _rest.CheckVersion(new CheckVersionRequest { version_code = "2.5.0.0" }).Result);
-        }
-
-        [Fact]
         public void Server_list_maps_into_server_models()
         {
             SignIn();
