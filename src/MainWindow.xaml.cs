@@ -49,6 +49,9 @@ namespace Ikev2VPN
         /// </summary>
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // A connect in progress is cancelled, so no dial comes up after the program is gone.
+            if (Global.mainView != null && Global.mainView.IsConnectingNow)
+                Global.mainView.btnCancel.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             VPN vpn = Global.vpnAdapter;
             Task.Run(() =>
             {
@@ -149,8 +152,8 @@ namespace Ikev2VPN
         {
             HideSideMenu();
             IsEnabled = false;
-            VPN vpn = Global.vpnAdapter;
-            if (Global.IsConnected) await Task.Run(() => vpn.Disconnect());
+            // Ends a connection or a connect in progress.
+            await AiGlobals.DisconnectViaUiAsync();
             // The reply is not needed: the session is dropped here whatever the server says.
             await Task.Run(() => { try { RestService.Instance.LogOut(new LogOutRequest()); } catch { } });
             Properties.Settings.Default.sessionid = string.Empty;

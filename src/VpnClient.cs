@@ -104,14 +104,25 @@ namespace Ikev2VPN.Common
 
         private void Watcher_Disconnected(object sender, RasConnectionEventArgs e)
         {
+            if (!IsOurs(e)) return;
             Console.WriteLine("Disconnected from IKEv2");
             Connected.Invoke(false);
         }
 
         private void Watcher_Connected(object sender, RasConnectionEventArgs e)
         {
+            if (!IsOurs(e)) return;
             Console.WriteLine("Connected to IKEv2");
             Connected.Invoke(true);
+        }
+
+        /// <summary>
+        /// The watcher sees every dialed connection on the PC (broadband, another VPN); only the
+        /// program's entry is reported.
+        /// </summary>
+        private static bool IsOurs(RasConnectionEventArgs e)
+        {
+            return e.Connection != null && string.Equals(e.Connection.EntryName, Global.APP_NAME, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

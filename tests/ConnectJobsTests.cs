@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using DotRas;
@@ -70,6 +71,45 @@ namespace Ikev2VPN.Tests
             Assert.False(Global.IsConnected);
             await Task.Delay(200);
             Assert.Empty(RasConnection.GetActiveConnections());
+        }
+
+        [Fact]
+        public async Task Other_dialed_connections_are_not_ours_and_a_disconnect_ends_a_dial()
+        {
+            var vpn = new VPN(Global.PROTOCOL_IKEV2, "Seoul 01", "kr1.vpn-service.example", "demo-vpn", "demo-vpn-secret", "");
+            Global.vpnAdapter = vpn;
+            Assert.True(await vpn.ConnectAsync(CancellationToken.None), vpn.Failure);
+
+            // A broadband line of the PC's own comes up and drops while our tunnel is up.
+            string path = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User);
+            var book = new RasPhoneBook();
+            book.Open(path);
+            book.Entries.Add(RasEntry.CreateVpnEntry("Broadband", "isp.example", RasVpnStrategy.SstpOnly, RasDevice.GetDeviceByName("(SSTP)", RasDeviceType.Vpn), true));
+            new RasDialer { EntryName = "Broadband", PhoneBookPath = path, Credentials = new NetworkCredential("isp-user", "isp-secret") }.DialAsync();
+            Assert.True(SpinWait.SpinUntil(() => RasConnection.GetActiveConnections().Any(c => c.EntryName == "Broadband"), 5000));
+            RasConnection.GetActiveConnections().Single(c => c.EntryName == "Broadband").HangUp();
+            book.Entries.Remove("Broadband");
+            Assert.True(Global.IsConnected);
+            Assert.Contains(RasConnection.GetActiveConnections(), c => c.EntryName == Global.APP_NAME);
+            vpn.Disconnect();
+
+            // The user disconnects while the dialer authenticates; the dial that then comes up
+            // is hung up.
+            var dialEnded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<StateChangedEventArgs> onState = (s, e) =>
+            {
+                if (e.State == RasConnectionState.Authenticate) vpn.Disconnect();
+                if (e.State == RasConnectionState.Connected) dialEnded.TrySetResult(true);
+            };
+            VPN.RasClient.vpnConnector.StateChanged += onState;
+            try
+            {
+                Assert.False(await vpn.ConnectAsync(CancellationToken.None));
+                await dialEnded.Task.WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            finally { VPN.RasClient.vpnConnector.StateChanged -= onState; }
+            Assert.False(Global.IsConnected);
+            Assert.DoesNotContain(RasConnection.GetActiveConnections(), c => c.EntryName == Global.APP_NAME);
         }
 
         [Fact]

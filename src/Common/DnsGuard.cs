@@ -375,7 +375,7 @@ namespace Ikev2VPN.Common
             try
             {
                 int self = Process.GetCurrentProcess().Id;
-                foreach (var p in Process.GetProcessesByName("TitanVPN"))
+                foreach (var p in Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName))
                 {
                     try
                     {

@@ -147,7 +147,8 @@ namespace Ikev2VPN.Common
             {
                 server_name = name,
                 server_protocol = protocol,
-                optimize_server = auto ? "1" : "0"
+                // The user's Auto pick lets the API choose too, whichever server the ping put first.
+                optimize_server = auto || Global.isAutoServer ? "1" : "0"
             });
             if (check != null && check.Result == 200)
             {
@@ -201,14 +202,15 @@ namespace Ikev2VPN.Common
                 Failure = ex.Message;
                 ok = false;
             }
-            if (ok && !ct.IsCancellationRequested)
+            // A disconnect during the connect ends it as a cancel does.
+            if (ok && !ct.IsCancellationRequested && !stopping)
             {
                 up = true;
                 SetConnected(true);
                 ConnectionMonitor.Log("connected " + Protocol + " " + ServerName);
                 return true;
             }
-            if (ct.IsCancellationRequested) Failure = "cancelled";
+            if (ct.IsCancellationRequested || stopping) Failure = "cancelled";
             ConnectionMonitor.Log("connect " + Protocol + " " + ServerName + " failed: " + Failure);
             StopTunnel();
             return false;
@@ -222,6 +224,7 @@ namespace Ikev2VPN.Common
         {
             if (string.IsNullOrEmpty(Protocol)) return;
             stopping = true;
+            dial?.TrySetResult(false);
             bool wasUp = up;
             up = false;
             StopTunnel();
@@ -334,8 +337,8 @@ namespace Ikev2VPN.Common
             using (ct.Register(() => dial.TrySetResult(false)))
             {
                 Task done = await Task.WhenAny(dial.Task, Task.Delay(DIAL_TIMEOUT_MS));
-                if (done != dial.Task) Failure = "no answer from the dialer";
-                return done == dial.Task && dial.Task.Result;
+                if (done != dial.Task && dial.TrySetResult(false)) Failure = "no answer from the dialer";
+                return dial.Task.Result;
             }
         }
 
@@ -343,7 +346,8 @@ namespace Ikev2VPN.Common
         {
             if (isConnect)
             {
-                // A dial that ends up connected after it was cancelled or timed out is hung up.
+                // A dial that ends up connected after it was cancelled, timed out or disconnected
+                // is hung up.
                 if (!dial.TrySetResult(true) && !dial.Task.Result) RasClient.DisConnect();
                 return;
             }
