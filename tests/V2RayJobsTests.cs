@@ -53,8 +53,15 @@ namespace Ikev2VPN.Tests
             Assert.Contains(config["dns"]["servers"], s => (string)s["server"] == "8.8.8.8" && (string)s["detour"] == "proxy");
             Assert.Contains(config["dns"]["servers"], s => (string)s["predefined"]?["nas"] == "192.168.0.10");
             Assert.Contains(config["route"]["rules"], r => r["domain"] != null && r["domain"].Any(d => (string)d == "nas") && (string)r["outbound"] == "direct");
+            // The proxy's own server is resolved by a DNS server that does not go through the
+            // proxy; the names sent direct resolve through the office hosts.
+            JToken Resolver(JObject c, JToken o) => c["dns"]["servers"].Single(s => (string)s["tag"] == (string)(o["domain_resolver"] ?? c["route"]["default_domain_resolver"]));
+            Assert.Null(Resolver(config, proxy)["detour"]);
+            Assert.Equal("192.168.0.10", (string)Resolver(config, config["outbounds"].Single(o => (string)o["tag"] == "direct"))["predefined"]?["nas"]);
             // Without office names there is no name rule at all.
-            Assert.Single(SingBoxManager.BuildConfig("{\"type\":\"vmess\",\"server\":\"h\"}", 0, "", 1, null)["route"]["rules"]);
+            JObject plain = SingBoxManager.BuildConfig("{\"type\":\"vmess\",\"server\":\"h\"}", 0, "", 1, null);
+            Assert.Single(plain["route"]["rules"]);
+            Assert.Null(Resolver(plain, plain["outbounds"][0])["detour"]);
         }
 
         [Fact]
@@ -82,6 +89,13 @@ namespace Ikev2VPN.Tests
             Assert.False(Global.IsConnected);
             Assert.Equal("", Global.v2rayActID);
             Assert.Equal(404, RestService.Instance.CheckV2rayLog(new CheckConnectionRequest { acctuniqueid = id }).Result);
+
+            // A connection the API refuses to log fails the connect and stops the engine.
+            vpn.ServerIp = "203.0.113.99";
+            Assert.False(await vpn.ConnectAsync(CancellationToken.None));
+            Assert.Contains("404", vpn.Failure);
+            Assert.False(Global.singBox.IsRunning);
+            Assert.False(Global.IsConnected);
         }
 
         [Fact]

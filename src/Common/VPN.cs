@@ -438,7 +438,13 @@ namespace Ikev2VPN.Common
                 server_ip = ServerIp ?? Host,
                 request_id = Guid.NewGuid().ToString("N")
             });
-            Global.v2rayActID = added != null && added.Result == 200 ? added.Acctuniqueid ?? "" : "";
+            // A refused log fails the connect as a refused check ends it; no reply leaves it be.
+            if (added != null && added.Result != 200)
+            {
+                Failure = "the server refused the V2Ray connection (" + added.Result + ")";
+                return false;
+            }
+            Global.v2rayActID = added != null ? added.Acctuniqueid ?? "" : "";
             sinceV2rayCheck.Restart();
             return true;
         }

@@ -69,8 +69,9 @@ namespace Ikev2VPN.V2ray
         }
 
         /// <summary>
-        /// The engine configuration: the server's outbound (its V2Ray config, a JSON outbound, with
-        /// the server port), DNS through the server's resolver, the LAN names resolved to their
+        /// The engine configuration (sing-box 1.12 or later): the server's outbound (its V2Ray
+        /// config, a JSON outbound, with the server port) whose own server name is resolved by
+        /// the local resolver, DNS through the server's resolver, the LAN names resolved to their
         /// office addresses and sent direct, private addresses direct, and a local mixed
         /// (HTTP and SOCKS) inbound.
         /// </summary>
@@ -79,13 +80,17 @@ namespace Ikev2VPN.V2ray
             JObject outbound = JObject.Parse(v2config);
             outbound["tag"] = "proxy";
             if (serverPort > 0) outbound["server_port"] = serverPort;
+            // Resolving the proxy's own server through the proxy would loop.
+            outbound["domain_resolver"] = "local";
+            JObject direct = new JObject { ["type"] = "direct", ["tag"] = "direct" };
             string resolver = string.IsNullOrWhiteSpace(dns) ? "1.1.1.1" : dns.Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries)[0];
 
             JArray names = new JArray((lanHosts ?? new Dictionary<string, string>()).Keys.ToArray());
             JObject predefined = new JObject();
             foreach (var kv in lanHosts ?? new Dictionary<string, string>()) predefined[kv.Key] = kv.Value;
 
-            JArray dnsServers = new JArray(new JObject { ["type"] = "udp", ["tag"] = "remote", ["server"] = resolver, ["detour"] = "proxy" });
+            JArray dnsServers = new JArray(new JObject { ["type"] = "udp", ["tag"] = "remote", ["server"] = resolver, ["detour"] = "proxy" },
+                new JObject { ["type"] = "local", ["tag"] = "local" });
             JArray dnsRules = new JArray();
             JArray routeRules = new JArray(new JObject { ["ip_is_private"] = true, ["outbound"] = "direct" });
             if (names.Count > 0)
@@ -93,6 +98,9 @@ namespace Ikev2VPN.V2ray
                 dnsServers.Insert(0, new JObject { ["type"] = "hosts", ["tag"] = "lan", ["predefined"] = predefined });
                 dnsRules.Add(new JObject { ["domain"] = names, ["server"] = "lan" });
                 routeRules.Insert(0, new JObject { ["domain"] = names.DeepClone(), ["outbound"] = "direct" });
+                // An outbound resolves with its own resolver, not dns.rules: the names sent
+                // direct are looked up in the office hosts.
+                direct["domain_resolver"] = "lan";
             }
 
             return new JObject
@@ -100,7 +108,7 @@ namespace Ikev2VPN.V2ray
                 ["log"] = new JObject { ["level"] = "info", ["timestamp"] = true },
                 ["dns"] = new JObject { ["servers"] = dnsServers, ["rules"] = dnsRules, ["final"] = "remote" },
                 ["inbounds"] = new JArray(new JObject { ["type"] = "mixed", ["tag"] = "mixed-in", ["listen"] = "127.0.0.1", ["listen_port"] = localPort }),
-                ["outbounds"] = new JArray(outbound, new JObject { ["type"] = "direct", ["tag"] = "direct" }),
+                ["outbounds"] = new JArray(outbound, direct),
                 ["route"] = new JObject { ["rules"] = routeRules, ["final"] = "proxy", ["default_domain_resolver"] = "remote" }
             };
         }
