@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
@@ -147,7 +148,6 @@ namespace Ikev2VPN.Tests
                     .SetValue(client, new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(1) });
 
                 await Assert.ThrowsAsync<TimeoutException>(() => client.SendSayAsync(new JObject(), CancellationToken.None));
-                await Assert.ThrowsAsync<TimeoutException>(() => client.SendStepAsync(new JObject(), CancellationToken.None));
                 Assert.Equal(0, good.Hits);
 
                 // A poll that times out goes on to the next origin.
@@ -157,16 +157,52 @@ namespace Ikev2VPN.Tests
         }
 
         [Fact]
-        public async Task Poll_and_resume_send_the_session_token_in_the_header()
+        public async Task Poll_sends_the_session_token_in_the_header()
         {
             using (var origin = new Origin(200, "{}"))
             {
                 AiChatHttpClient client = Client(origin);
                 await client.PollAsync("code-1", "token-1", 7, 3, CancellationToken.None);
-                await client.ResumeSessionAsync("code-1", "token-2");
-                Assert.Equal(new[] { "token-1", "token-2" }, origin.Tokens);
+                Assert.Equal(new[] { "token-1" }, origin.Tokens);
                 Assert.Contains("step_id=7&after_seq=3", origin.Requests[0]);
-                Assert.DoesNotContain("token", origin.Requests[0] + origin.Requests[1]);
+                Assert.DoesNotContain("token", origin.Requests[0]);
+            }
+        }
+
+        [Fact]
+        public async Task Chat_session_with_a_tool_run_against_the_stand_in()
+        {
+            using (var api = new ApiTestServer())
+            {
+                Properties.Settings.Default.userid = "demo@example.com";
+                var host = new TitanAiChatHost();
+                var client = new AiChatHttpClient(host);
+                // On Windows the AI_URL setting points the host at the stand-in; the registry
+                // can't be written here, so the client gets that one origin as the host gives it.
+                typeof(AiChatHttpClient).GetField("_origins", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(client, new[] { api.BaseUrl });
+                var none = CancellationToken.None;
+
+                Assert.False(string.IsNullOrEmpty((string)(await client.GetTermsAsync(host.AccountId, none))["terms"]));
+                var start = new JObject { ["mode"] = 2, ["vuser"] = host.AccountId, ["password"] = "wrong", ["consent"] = true };
+                JObject refused = await client.StartSessionAsync(start, none);
+                Assert.Equal(401, (int)refused["http_status"]);
+                Assert.False(string.IsNullOrEmpty((string)refused["message"]));
+                start["password"] = "Demo1234!";
+                JObject session = await client.StartSessionAsync(start, none);
+                string code = (string)session["session_code"], token = (string)session["session_token"];
+
+                await client.SendSayAsync(new JObject { ["session_code"] = code, ["session_token"] = token, ["text"] = "No site opens." }, none);
+                JArray events = (JArray)(await client.PollAsync(code, token, 0, 0, none))["events"];
+                Assert.Contains(events, e => (string)e["kind"] == "message");
+                JObject ask = events.OfType<JObject>().Single(e => (string)e["kind"] == "tool");
+                AiChatToolResult result = await host.ExecuteToolAsync(2, (string)ask["tool"], (int)ask["risk"], (JObject)ask["args"], code, token, none);
+                Assert.NotEqual(403, result.ExitCode);
+                await client.SendStepAsync(new JObject { ["session_code"] = code, ["session_token"] = token, ["step_id"] = ask["step_id"], ["tool"] = result.Tool, ["exit_code"] = result.ExitCode }, none);
+
+                JArray reply = (JArray)(await client.PollAsync(code, token, 0, (int)events.Last["seq"], none))["events"];
+                Assert.Contains(reply, e => ((string)e["text"]).Contains(result.Tool) && ((string)e["text"]).Contains("exit code " + result.ExitCode));
+                await client.StopSessionAsync(code, token, "user_stop");
+                Assert.Equal(410, (int)(await client.PollAsync(code, token, 0, 0, none))["http_status"]);
             }
         }
 

@@ -43,7 +43,18 @@ namespace Ikev2VPN.Common
         public string BrandWindowPrefix => Global.APP_NAME + " v" + AiGlobals.AppVersionDisplay;
         public string AccentColorHex => "#4F46E5";
         public string UserAgent => "IxsaTix-Win/" + Global.APP_VERSION + "." + Global.BUILD_NUMBER;
-        public string[] ApiBaseOrigins => Origins;
+        /// <summary>
+        /// The per-user AI_URL setting, when set, is the only origin (a stand-in of the AI server,
+        /// say); otherwise the built-in list.
+        /// </summary>
+        public string[] ApiBaseOrigins
+        {
+            get
+            {
+                string ai_url = (string)RegistryTools.GetSetting(Global.APP_NAME, "AI_URL", "");
+                return string.IsNullOrEmpty(ai_url) ? Origins : new[] { ai_url };
+            }
+        }
         public string AccountId => AiGlobals.UserName;      // 로그인 계정
         public string DeviceId => Global.deviceId ?? "";    // 기기 ID
         public string SettingsKeyPath => @"Software\IxsaTix\AiChat";   // AI Chat 전용 설정 키

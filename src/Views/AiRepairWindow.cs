@@ -31,6 +31,10 @@ namespace Ikev2VPN.Views
         private int _mode;
 
         private string _sessionCode, _sessionToken, _termsVersion = "";
+        /// <summary>
+        /// The last message's send error, kept on the status line until the next message.
+        /// </summary>
+        private string _sayError;
         private long _stepId;
         private int _lastSeq, _generation;
         private bool _ended, _rebootScheduled;
@@ -302,8 +306,8 @@ namespace Ikev2VPN.Views
         {
             _status.Text = _host.L("正在恢复上次的 AI 对话…", "이전 AI 상담을 이어 가는 중…", "Resuming the earlier AI chat…");
             JObject r = await Call(() => _client.ResumeSessionAsync(code, token));
-            // Unreachable: the saved session stays for the next start.
-            if (r == null) return;
+            // Unreachable: the window closes and the saved session stays for the next start.
+            if (r == null) { Close(); return; }
             if (Http(r) != 200)
             {
                 // The session is gone on the server, so it is not tried again at the next start.
@@ -343,10 +347,15 @@ namespace Ikev2VPN.Views
             if (text.Length == 0 || _sessionCode == null || _ended) return;
             _input.Clear();
             AddMessage(text, true);
+            _sayError = null;
             var body = new JObject { ["session_code"] = _sessionCode, ["session_token"] = _sessionToken, ["text"] = text, ["lang"] = _host.LangCode };
             JObject r = await Call(() => _client.SendSayAsync(body, _life.Token));
-            if (r == null) return;
-            if (Http(r) != 200) { _status.Text = ErrorText(r); return; }
+            if (r == null || Http(r) != 200)
+            {
+                if (r != null) _status.Text = ErrorText(r);
+                _sayError = _status.Text;
+                return;
+            }
             if (r["step_id"] != null) _stepId = (long)r["step_id"];
         }
 
@@ -363,7 +372,7 @@ namespace Ikev2VPN.Views
                 {
                     int http = Http(r);
                     if (http == 401 || http == 404 || http == 410) { EndedByServer(ErrorText(r)); return; }
-                    _status.Text = (string)r["status"] == "thinking" ? _host.L("AI 正在分析…", "AI 가 분석 중입니다…", "The AI is working…") : "";
+                    _status.Text = _sayError ?? ((string)r["status"] == "thinking" ? _host.L("AI 正在分析…", "AI 가 분석 중입니다…", "The AI is working…") : "");
                     foreach (JObject ev in (r["events"] as JArray ?? new JArray()).OfType<JObject>())
                     {
                         int seq = (int?)ev["seq"] ?? 0;
@@ -409,7 +418,6 @@ namespace Ikev2VPN.Views
             {
                 _rebootScheduled = true;
                 SetSessionButtons();
-                _host.ShowNoticeDialog(this, _host.L("电脑将在 60 秒后重启，重启后会继续这次对话。", "60초 뒤 PC 가 재시작되며, 재시작 후 이 상담을 이어 갑니다.", "The PC restarts in 60 seconds; this chat continues after the restart."));
             }
             var body = new JObject
             {
@@ -427,6 +435,10 @@ namespace Ikev2VPN.Views
             };
             JObject r = await Call(() => _client.SendStepAsync(body, _life.Token));
             if (r != null && r["step_id"] != null) _stepId = (long)r["step_id"];
+            // The result is sent first: the notice waits for the user, who may be away when the PC
+            // restarts.
+            if (result.RebootScheduled)
+                _host.ShowNoticeDialog(this, _host.L("电脑将在 60 秒后重启，重启后会继续这次对话。", "60초 뒤 PC 가 재시작되며, 재시작 후 이 상담을 이어 갑니다.", "The PC restarts in 60 seconds; this chat continues after the restart."));
         }
 
         private void CancelReboot()
@@ -482,8 +494,9 @@ namespace Ikev2VPN.Views
         private void OnClosedWindow()
         {
             _open = null;
-            // The stop goes out before the calls in flight are cancelled.
-            Task stop = Stop("window_closed");
+            // The stop goes out before the calls in flight are cancelled; a session that a
+            // scheduled reboot will resume is kept.
+            Task stop = _rebootScheduled ? Task.CompletedTask : Stop("window_closed");
             _life.Cancel();
         }
     }

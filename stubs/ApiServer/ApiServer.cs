@@ -3,7 +3,8 @@
 // in-memory store seeded from data.json: accounts, servers, notices, the current Windows
 // version code and the DNS protection policy. Sessions are real: app_init_session hands out a
 // session id and a CSRF token (body and cookies), and every other call finds its session by the
-// sessionid cookie and checks the form's csrfmiddlewaretoken against it.
+// sessionid cookie and checks the form's csrfmiddlewaretoken against it. The same listener
+// stands in for the AI repair server under /ai_repair/v1/ (AiChat.cs).
 //
 //   dotnet run --project stubs/ApiServer -- 8000 [data.json]
 //
@@ -73,9 +74,20 @@ namespace ApiServer
             {
                 var req = ctx.Request;
                 string resource = req.Url.AbsolutePath.Trim('/');
-                var form = req.HasEntityBody ? Form.Read(req.ContentType, req.InputStream) : new Dictionary<string, string>();
-                string sessionId = req.Cookies["sessionid"]?.Value;
-                var reply = _store.Handle(resource, req.HttpMethod, sessionId, req.Cookies["csrftoken"]?.Value, form);
+                Reply reply;
+                if (resource.StartsWith("ai_repair/", StringComparison.Ordinal))
+                {
+                    string json;
+                    using (var reader = new StreamReader(req.InputStream, Encoding.UTF8)) json = reader.ReadToEnd();
+                    var request = json.Trim().Length > 0 ? JsonNode.Parse(json).AsObject() : new JsonObject();
+                    reply = _store.HandleAi(resource, req.QueryString, req.Headers["X-AI-Session-Token"], request);
+                }
+                else
+                {
+                    var form = req.HasEntityBody ? Form.Read(req.ContentType, req.InputStream) : new Dictionary<string, string>();
+                    string sessionId = req.Cookies["sessionid"]?.Value;
+                    reply = _store.Handle(resource, req.HttpMethod, sessionId, req.Cookies["csrftoken"]?.Value, form);
+                }
                 var res = ctx.Response;
                 res.StatusCode = reply.Status;
                 foreach (var cookie in reply.Cookies)

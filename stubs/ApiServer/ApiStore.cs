@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 
 namespace ApiServer
 {
-    internal sealed class ApiStore
+    internal sealed partial class ApiStore
     {
         private sealed class Session
         {
