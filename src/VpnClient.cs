@@ -181,6 +181,7 @@ namespace Ikev2VPN.Common
             process.StandardInput.Close();
             // Blocks until PowerShell exits, since input was closed above.
             string stdOutput = process.StandardOutput.ReadToEnd();
+            process.Dispose();
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             sb.Append("[Result Info]" + DateTime.Now + "\r\n");

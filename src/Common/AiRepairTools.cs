@@ -70,7 +70,8 @@ namespace Ikev2VPN.Common {
         // ---------------------------------------------------------------
         // PII 마스킹
         // ---------------------------------------------------------------
-        static readonly Regex RxWinUserPath = new Regex(@"([A-Za-z]:\\Users\\)([^\\/\r\n""']+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // PowerShell JSON kept as text holds paths with escaped, doubled backslashes.
+        static readonly Regex RxWinUserPath = new Regex(@"([A-Za-z]:\\{1,2}Users\\{1,2})([^\\/\r\n""']+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         static readonly Regex RxEmail = new Regex(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9.-]+\.[A-Za-z]{2,}", RegexOptions.Compiled);
         static readonly Regex RxMac = new Regex(@"\b([0-9A-Fa-f]{2}[:-]){5}[0-9A-Fa-f]{2}\b", RegexOptions.Compiled);
         // 시스템 명령(nslookup/netsh 등)은 개인 도메인·SSID·계정 정보를 흘리지 않는지 감시한다.
@@ -200,16 +201,16 @@ namespace Ikev2VPN.Common {
                         data = new JObject { ["error"] = "unhandled_tool" };
                         break;
                 }
-                // Masking runs on the serialized JSON text, so patterns can also match across
-                // escaped characters; backslashes in paths appear doubled in JSON, which the
-                // user-path pattern expects as single backslashes.
-                r.OutputJson = MaskPii(data.ToString(Formatting.None));
+                // Masking runs on each string value before serializing, so paths keep single
+                // backslashes and multi-line output keeps its line breaks for the patterns.
+                foreach (JValue v in data.Descendants().OfType<JValue>().Where(v => v.Type == JTokenType.String).ToList()) v.Value = MaskPii((string)v.Value);
+                r.OutputJson = data.ToString(Formatting.None);
             } catch (OperationCanceledException) {
                 r.ExitCode = 130;
                 r.OutputJson = "{\"error\":\"cancelled_by_user\"}";
             } catch (Exception ex) {
                 r.ExitCode = 1;
-                r.OutputJson = MaskPii(new JObject { ["error"] = ex.GetType().Name, ["message"] = ex.Message }.ToString(Formatting.None));
+                r.OutputJson = new JObject { ["error"] = ex.GetType().Name, ["message"] = MaskPii(ex.Message) }.ToString(Formatting.None);
             }
             r.DurationMs = (int)sw.ElapsedMilliseconds;
             return r;
@@ -706,17 +707,22 @@ namespace Ikev2VPN.Common {
                 }
             } catch { }
             int code;
-            string detail = RunPowerShellJson("Checkpoint-Computer -Description 'IxsaTix_AI_Repair' -RestorePointType 'MODIFY_SETTINGS' -ErrorAction Stop", 45000, out code, ct);
+            string detail;
+            // The previous frequency comes back even when the user cancels the command.
             try {
-                using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
-                    using (RegistryKey key = hklm.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore", true)) {
-                        if (key != null) {
-                            if (hadFreq) key.SetValue("SystemRestorePointCreationFrequency", prevFreq, RegistryValueKind.DWord);
-                            else key.DeleteValue("SystemRestorePointCreationFrequency", false);
+                detail = RunPowerShellJson("Checkpoint-Computer -Description 'IxsaTix_AI_Repair' -RestorePointType 'MODIFY_SETTINGS' -ErrorAction Stop", 45000, out code, ct);
+            } finally {
+                try {
+                    using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
+                        using (RegistryKey key = hklm.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore", true)) {
+                            if (key != null) {
+                                if (hadFreq) key.SetValue("SystemRestorePointCreationFrequency", prevFreq, RegistryValueKind.DWord);
+                                else key.DeleteValue("SystemRestorePointCreationFrequency", false);
+                            }
                         }
                     }
-                }
-            } catch { }
+                } catch { }
+            }
             int after = GetMaxRestorePointSequence();
             // Creation is judged only by a new higher sequence number. If the query fails, before
             // and after are both -1 and the result is "not created"; a first-ever point goes from
@@ -1254,8 +1260,9 @@ namespace Ikev2VPN.Common {
             JObject o = RunServiceStatus(new[] { "wuauserv", "bits", "cryptsvc", "msiserver", "TrustedInstaller" });
             try {
                 using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
-                    bool cbs = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending", false) != null;
-                    bool wu = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired", false) != null;
+                    bool cbs, wu;
+                    using (RegistryKey k = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending", false)) cbs = k != null;
+                    using (RegistryKey k = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired", false)) wu = k != null;
                     o["cbs_reboot_pending"] = cbs;
                     o["wu_reboot_required"] = wu;
                 }
@@ -1317,8 +1324,8 @@ namespace Ikev2VPN.Common {
         private static void CleanDirectoryUnlockedOnly(string rootPrefix, string currentDir, ref long deletedFiles, ref long freedBytes) {
             try {
                 string full = Path.GetFullPath(currentDir).TrimEnd('\\') + "\\";
-                // A folder that resolves outside the root, for example through a junction, is not
-                // cleaned.
+                // A folder whose path lies outside the root is not cleaned; links are skipped below,
+                // since the full path does not resolve them.
                 if (!full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) return; // 경로 탈출 방지
                 foreach (string f in Directory.GetFiles(currentDir)) {
                     try {
@@ -1331,6 +1338,7 @@ namespace Ikev2VPN.Common {
                     } catch { }
                 }
                 foreach (string d in Directory.GetDirectories(currentDir)) {
+                    if ((File.GetAttributes(d) & FileAttributes.ReparsePoint) != 0) continue; // 정션·심볼릭 링크는 따라가지 않는다
                     CleanDirectoryUnlockedOnly(rootPrefix, d, ref deletedFiles, ref freedBytes);
                     // A subfolder is removed only once it is empty, so folders holding locked
                     // files remain.

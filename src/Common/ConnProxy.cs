@@ -345,7 +345,7 @@ namespace Ikev2VPN.Common
         }
 
         static readonly Regex LocalRx = new Regex(
-            @"(?:^|[=;\s/])(?:127\.\d+\.\d+\.\d+|localhost|\[?::1\]?)(?::(\d{1,5}))?",
+            @"(?:^|[=;\s/])(?:127\.\d+\.\d+\.\d+|localhost|\[?::1\]?)(?![\w.-])(?::(\d{1,5}))?",
             RegexOptions.IgnoreCase);
 
         // Windows 연결 항목 이름들, "DefaultConnectionSettings" 제외.

@@ -181,10 +181,11 @@ namespace Ikev2VPN.Common
             List<ManagementObject> list = new List<ManagementObject>();
             using (ManagementObjectSearcher s = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_NetworkAdapterConfiguration" + (ipEnabledOnly ? " WHERE IPEnabled = TRUE" : "")))
-            foreach (ManagementObject mo in s.Get())
+            using (ManagementObjectCollection all = s.Get())
+            foreach (ManagementObject mo in all)
             {
                 string desc = (mo["Description"] as string) ?? "";
-                if (IsVirtualOrVpn(desc) || String.IsNullOrEmpty(mo["SettingID"] as string)) continue;
+                if (IsVirtualOrVpn(desc) || String.IsNullOrEmpty(mo["SettingID"] as string)) { mo.Dispose(); continue; }
                 list.Add(mo);
             }
             return list;
@@ -214,7 +215,7 @@ namespace Ikev2VPN.Common
             int targets = 0, applied = 0;
             try
             {
-                foreach (ManagementObject mo in PhysicalAdapters(true))
+                foreach (ManagementObject mo in PhysicalAdapters(true)) using (mo)
                 {
                     targets++;
                     string sid = mo["SettingID"] as string;
@@ -323,6 +324,7 @@ namespace Ikev2VPN.Common
                     failed++;
                     DnsGuard.Set(FAIL + sid, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " rv=" + rv);
                 }
+                foreach (ManagementObject mo in byId.Values) mo.Dispose();
             }
             catch { failed++; }
             return failed;
@@ -349,7 +351,7 @@ namespace Ikev2VPN.Common
                 }
 
                 HashSet<string> done = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                foreach (ManagementObject mo in PhysicalAdapters(true))
+                foreach (ManagementObject mo in PhysicalAdapters(true)) using (mo)
                 {
                     string sid = mo["SettingID"] as string ?? "";
                     // Adapters already handled, or no longer on SAFE_PAIR, count as done, so their
@@ -371,7 +373,7 @@ namespace Ikev2VPN.Common
                 // В снимке остаются только необработанные адаптеры, которые есть в
                 // Win32_NetworkAdapterConfiguration.
                 HashSet<string> config = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                try { foreach (ManagementObject mo in PhysicalAdapters(false)) config.Add((string)mo["SettingID"]); } catch { }
+                try { foreach (ManagementObject mo in PhysicalAdapters(false)) using (mo) config.Add((string)mo["SettingID"]); } catch { }
                 List<string> keep = new List<string>();
                 foreach (KeyValuePair<string, string> kv in orig)
                     if (!done.Contains(kv.Key) && config.Contains(kv.Key)) keep.Add(kv.Key + "=" + kv.Value);

@@ -38,8 +38,9 @@ namespace Ikev2VPN.Common
             OvpnRouteRow[] high = half.Where(r => r.Destination == OvpnRouteRow.Ip("128.0.0.0")).ToArray();
             if (low.Length > 1 || high.Length > 1) return No("Duplicate OpenVPN /1 routes; leaving the route table unchanged.");
             if (low.Length == 1 && high.Length == 1) return new OvpnRoutePlan { Ready = true, Reason = "Both OpenVPN /1 routes verified." };
-            // A /1 on another interface would compete with the copied half, so repair stops.
-            if (table.Any(r => r.IsHalf && r.InterfaceIndex != tap.Index)) return No("Another interface has a /1 route; automatic repair skipped.");
+            // Any other /1, on another interface or on this TAP through another gateway, would
+            // compete with the copied half, so repair stops.
+            if (table.Any(r => r.IsHalf && !half.Contains(r))) return No("Another /1 route is present; automatic repair skipped.");
             var missing = half[0];
             missing.Destination = low.Length == 0 ? 0u : OvpnRouteRow.Ip("128.0.0.0");
             missing.Protocol = 3;

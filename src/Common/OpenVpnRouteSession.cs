@@ -350,6 +350,7 @@ namespace Ikev2VPN.Common
                     CleanupRecords();
                     if(_job!=IntPtr.Zero){CloseHandle(_job);_job=IntPtr.Zero;}
                     if(_exitEvent!=null){_exitEvent.Dispose();_exitEvent=null;}
+                    if(_process!=null){_process.Dispose();_process=null;}
                     if(_directory!=null)
                     {
                         Wipe(Path.Combine(_directory,"auth.txt"));Wipe(Path.Combine(_directory,"connection.ovpn"));
