@@ -61,11 +61,25 @@ namespace Ikev2VPN.Views
                     request.user_new_password = newPassword.Password;
                     request.user_privious_password = previousePassword.Password;
                     ChangePasswordResponse restResult = restClient.ChangePassword(request);
-                    //if restResult result is null, recall other alternative restService url
-                    while (restResult == null)
+                    //if restResult result is null, recall the other alternative restService urls, once each
+                    int retryCnt = 0;
+                    while (restResult == null && retryCnt < 4)
                     {
                         initRestService();
                         restResult = restClient.ChangePassword(request);
+                        retryCnt++;
+                    }
+                    if (restResult == null)
+                    {
+                        SimpleDialog failDialog = new SimpleDialog(mainForm);
+                        failDialog.Message = AiGlobals.L("无法连接服务器，请稍后再试。", "서버에 연결하지 못했습니다. 잠시 후 다시 시도해 주세요.", "The server could not be reached. Please try again later.");
+                        failDialog.Type = SimpleDialog.AlertType.ERROR;
+                        failDialog.BtnConfirmVisible = true;
+                        failDialog.btnConfirm.Click += (e1, e2) => {
+                            failDialog.Hide();
+                        };
+                        failDialog.Show();
+                        return;
                     }
                     //save recent host url
                     RegistryTools.SaveSetting(Global.APP_NAME, "API_URL", Global.USED_BASE_URL);

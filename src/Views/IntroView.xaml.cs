@@ -140,10 +140,11 @@ namespace Ikev2VPN.Views
 
         private string GetWindowVersion()
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-
-            var name = (from x in searcher.Get().Cast<ManagementObject>()
-                        select x.GetPropertyValue("Caption")).FirstOrDefault();
+            object name;
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection found = searcher.Get())
+                name = (from x in found.Cast<ManagementObject>()
+                            select x.GetPropertyValue("Caption")).FirstOrDefault();
             if (name != null )
             {
                 return name.ToString();
@@ -380,8 +381,8 @@ namespace Ikev2VPN.Views
                         {
                             try
                             {
-                                Ping ping = new Ping();
-                                PingReply pingReply = ping.Send(serverList[i].Hostdomain, 1000);
+                                PingReply pingReply;
+                                using (Ping ping = new Ping()) pingReply = ping.Send(serverList[i].Hostdomain, 1000);
                                 if (pingReply != null)
                                 {
                                     // A failed or timed-out ping reports RoundtripTime 0, so 0 is
@@ -463,13 +464,13 @@ namespace Ikev2VPN.Views
                                 // An exception, such as an unresolvable host name, gets the same
                                 // sentinel ping as an unreachable server.
                                 serverList[i].Ping = 100000;
-                                serverList[i].Telecom = "0ms";
+                                serverList[i].Telecom = "Not reachable";
                                 Console.WriteLine(e.ToString());
                             }
                         });
 
-                // Thread.Sleep runs on whatever thread resumes after the await.
-                Thread.Sleep(100);
+                // A delay, not a sleep: the loop resumes on the UI thread when started from it.
+                await Task.Delay(100);
             }
         }
 
@@ -599,8 +600,12 @@ namespace Ikev2VPN.Views
             process.StandardInput.Write("Disable-NetAdapterBinding -Name " + QuotePowerShell(main.Name) + " -ComponentID ms_tcpip6" + Environment.NewLine);
             process.StandardInput.Close();
 
-            // ReadToEnd blocks until PowerShell exits, which happens once stdin is closed above.
+            // ReadToEnd blocks until PowerShell exits, which happens once stdin is closed above;
+            // stderr is drained meanwhile so a full error pipe cannot stall PowerShell.
+            process.StandardError.ReadToEndAsync();
             string result = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            process.Dispose();
             StringBuilder sb = new StringBuilder();
             sb.Append("[Result Info]" + DateTime.Now + "\r\n");
             sb.Append(result);
@@ -724,10 +729,11 @@ namespace Ikev2VPN.Views
                             // caption is used to tell Windows 10 and 11 apart.
                             operatingSystem = "7";
 
-                            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-
-                            var name = (from x in searcher.Get().Cast<ManagementObject>()
-                                        select x.GetPropertyValue("Caption")).FirstOrDefault();
+                            object name;
+                            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+                            using (ManagementObjectCollection found = searcher.Get())
+                                name = (from x in found.Cast<ManagementObject>()
+                                            select x.GetPropertyValue("Caption")).FirstOrDefault();
                             var osVersion = name != null ? name.ToString() : "Unknown";
                             if (osVersion.Contains("Windows 10"))
                             {
@@ -741,10 +747,11 @@ namespace Ikev2VPN.Views
                         else if(vs.Minor == 2)
                         {
                             operatingSystem = "8";
-                            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-
-                            var name = (from x in searcher.Get().Cast<ManagementObject>()
-                                        select x.GetPropertyValue("Caption")).FirstOrDefault();
+                            object name;
+                            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+                            using (ManagementObjectCollection found = searcher.Get())
+                                name = (from x in found.Cast<ManagementObject>()
+                                            select x.GetPropertyValue("Caption")).FirstOrDefault();
                             var osVersion = name != null ? name.ToString() : "Unknown";
                             if (osVersion.Contains("Windows 10"))
                             {
@@ -758,10 +765,11 @@ namespace Ikev2VPN.Views
                         else
                         {
                             operatingSystem = "8.1";
-                            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-
-                            var name = (from x in searcher.Get().Cast<ManagementObject>()
-                                        select x.GetPropertyValue("Caption")).FirstOrDefault();
+                            object name;
+                            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+                            using (ManagementObjectCollection found = searcher.Get())
+                                name = (from x in found.Cast<ManagementObject>()
+                                            select x.GetPropertyValue("Caption")).FirstOrDefault();
                             var osVersion = name != null ? name.ToString() : "Unknown";
                             if (osVersion.Contains("Windows 10"))
                             {
@@ -812,7 +820,7 @@ namespace Ikev2VPN.Views
             });
         }
         /// <summary>
-        /// Starts the process and returns at once; the output is never read, so the result is
+        /// Starts the process and returns at once; the output is not redirected, so the result is
         /// always an empty string.
         /// </summary>
         public string RunCommand(string filename, string arguments = "")
@@ -826,12 +834,13 @@ namespace Ikev2VPN.Views
                     WindowStyle = ProcessWindowStyle.Hidden,
                     FileName = filename,
                     Arguments = arguments,
-                    RedirectStandardError = true,
-                    RedirectStandardOutput = true,
+                    RedirectStandardError = false,
+                    RedirectStandardOutput = false,
                 },
             };
 
             proc.Start();
+            proc.Dispose();
             string output = "";
             return output;
         }

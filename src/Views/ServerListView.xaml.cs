@@ -270,6 +270,8 @@ namespace Ikev2VPN.Views
                 if (serverModel.Is_active != (int)Server_IS_ACTIVE.TYPE.NORMAL || serverModel.Is_status != (int)Server_IS_STATUS.TYPE.ON)
                 {
                     System.Windows.MessageBox.Show("해당 서버는 점검중입니다. 다른서버를 이용해주세요.");
+                    // The initial selection still arms isSave, so the user's next pick closes the window.
+                    isSave = true;
                     return;
                 }
 
@@ -349,8 +351,8 @@ namespace Ikev2VPN.Views
                     try
                     {
 
-                        Ping ping = new Ping();
-                        PingReply reply = ping.Send(serverList[i].Hostdomain, 1000);
+                        PingReply reply;
+                        using (Ping ping = new Ping()) reply = ping.Send(serverList[i].Hostdomain, 1000);
 
                         if (reply != null)
                         {
@@ -371,7 +373,7 @@ namespace Ikev2VPN.Views
                     catch (Exception sc)
                     {
                         serverList[i].Ping = 100000;
-                        serverList[i].Telecom = "0ms";
+                        serverList[i].Telecom = "Not reachable";
                         Console.WriteLine(sc.ToString());
                     }
                 });
@@ -457,21 +459,20 @@ namespace Ikev2VPN.Views
         {
             try
             {
-                WebClient webClient = new WebClient();
                 DateTime dateTime = DateTime.Now;
-                byte[] data = webClient.DownloadData("http://" + serverIp + ":8000");
+                byte[] data;
+                using (WebClient webClient = new WebClient()) data = webClient.DownloadData("http://" + serverIp + ":8000");
                 DateTime dateTime1 = DateTime.Now;
-                // The division is done on integers, so partial KB are dropped: 1536 bytes in 0.5 s
-                // gives 1 / 0.5 = 2. Under 1 KB the result is 0, and the retry with two decimals
-                // then also yields 0.
-                double bytesPerSecond = Math.Round(data.Length / 1024 / (dateTime1 - dateTime).TotalSeconds, 0);
+                // KB are counted with their fraction: 1536 bytes in 0.5 s gives 1.5 / 0.5 = 3. A
+                // result that rounds to 0 is returned with two decimals instead.
+                double bytesPerSecond = Math.Round(data.Length / 1024.0 / (dateTime1 - dateTime).TotalSeconds, 0);
                 if (bytesPerSecond > 0)
                 {
                     return bytesPerSecond;
                 }
                 else
                 {
-                    return Math.Round(data.Length / 1024 / (dateTime1 - dateTime).TotalSeconds, 2);
+                    return Math.Round(data.Length / 1024.0 / (dateTime1 - dateTime).TotalSeconds, 2);
                 }
 
             }
@@ -530,6 +531,7 @@ namespace Ikev2VPN.Views
             // saved.
             string autoName = (string)RegistryTools.GetSetting(Global.APP_NAME, "AutoConnectServerName", "");
             string autoEnabled = (string)RegistryTools.GetSetting(Global.APP_NAME, "AutoConnectEnabled", "false");
+            string autoProtocol = (string)RegistryTools.GetSetting(Global.APP_NAME, "AutoConnectProtocol", "");
 
             string badge = Application.Current.TryFindResource("badge_auto_connect") as string ?? "[자동]";
 
@@ -537,13 +539,14 @@ namespace Ikev2VPN.Views
             {
                 foreach (ServerModel item in serverList)
                 {
-                    // Servers are matched by Name only, so a server with the same name under
-                    // another protocol also gets the badge.
-                    if (autoEnabled == "true" && item.Name == autoName)
+                    // Only a usable server gets a status here, so maintenance keeps its own; the badge
+                    // needs the saved protocol too, as names repeat across protocols.
+                    if (item.Is_active != (int)Server_IS_ACTIVE.TYPE.NORMAL || item.Is_status != (int)Server_IS_STATUS.TYPE.ON) continue;
+                    if (autoEnabled == "true" && item.Name == autoName && autoProtocol == Global.selectedProtocol)
                     {
                         item.ServerStatus = "사용가능 " + badge;
                     }
-                    else if (item.Is_active == (int)Server_IS_ACTIVE.TYPE.NORMAL && item.Is_status == (int)Server_IS_STATUS.TYPE.ON)
+                    else
                     {
                         item.ServerStatus = "사용가능";
                     }

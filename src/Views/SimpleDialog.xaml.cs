@@ -144,13 +144,18 @@ namespace Ikev2VPN.Views
         }
 
         /// <summary>
-        /// Resumes the owner through OnStart; Close does not call this, so closing the dialog
-        /// leaves the owner paused.
+        /// Resumes the owner through OnStart; closing the dialog resumes it too.
         /// </summary>
         public new void Hide()
         {
             context.OnStart();
             base.Hide();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            context.OnStart();
+            base.OnClosed(e);
         }
 
         public enum AlertType

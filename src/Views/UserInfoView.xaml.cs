@@ -51,19 +51,21 @@ namespace Ikev2VPN.Views
             {
                 var loginResponse = restClient.GetUserInfo(new GetUserInfoRequest());
                 
-                // Retries until some server answers with a non-null response; each retry advances
-                // Global.serverIndex, so the loop runs with no limit or delay while every server
-                // fails.
-                while (loginResponse == null) {
+                // Retries once on each of the other servers; each retry advances
+                // Global.serverIndex.
+                int retryCnt = 0;
+                while (loginResponse == null && retryCnt < 4) {
                     this.initRestService();
                     loginResponse = restClient.GetUserInfo(new GetUserInfoRequest());
+                    retryCnt++;
                 }
                 
                 // Persists whichever base URL finally answered so it can be reused later.
-                RegistryTools.SaveSetting(Global.APP_NAME, "API_URL", Global.USED_BASE_URL);
-                // Only 200 and 400 are handled; any other result leaves the loading indicators
-                // showing.
-                switch (loginResponse.Result)
+                if (loginResponse != null)
+                    RegistryTools.SaveSetting(Global.APP_NAME, "API_URL", Global.USED_BASE_URL);
+                // 200 fills the page and 400 signs out; no answer or any other result stops the
+                // loading and tells the user.
+                switch (loginResponse == null ? 0 : loginResponse.Result)
                 {
                     case 200:
                         // Control updates must run on the UI thread because this code runs inside
@@ -105,6 +107,14 @@ namespace Ikev2VPN.Views
                             // Removing the back entry stops the user from returning to this page
                             // after the expired session is cleared.
                             NavigationService.RemoveBackEntry();
+                        });
+                        break;
+                    default:
+                        Application.Current.Dispatcher.Invoke(delegate
+                        {
+                            HideLoding();
+                            MessageBox.Show(AiGlobals.L("无法获取账户信息，请稍后再试。", "계정 정보를 불러오지 못했습니다. 잠시 후 다시 시도해 주세요.", "The account details could not be loaded. Please try again later."),
+                                (string)Application.Current.Resources["text_alert"]);
                         });
                         break;
                 }
