@@ -129,7 +129,7 @@ namespace Ikev2VPN.Common
         /// Removes the first entry whose name contains name as a substring, not only exact matches.
         /// Suffixed entries such as name_GUID also qualify.
         /// </summary>
-        private void NameExists(string name)
+        private void RemoveEntryNamed(string name)
         {
             foreach (RasEntry rasEntry in Pbk.Entries)
             {
@@ -203,10 +203,9 @@ namespace Ikev2VPN.Common
 
             // If not then remove
             // First check VPN Name
-            NameExists(Global.APP_NAME);
+            RemoveEntryNamed(Global.APP_NAME);
 
             // Get Available RAS device then Check on destination vpn protocol
-            RasDevice.GetDevices();
             // The device is chosen by the protocol's part of the device name, as RasEntryGuard
             // checks it. If none matches, rasDevice is null.
             RasDevice rasDevice = RasDevice.GetDevices().FirstOrDefault(d => d.Name.IndexOf(RasEntryGuard.DeviceTokenFor(protocol), StringComparison.OrdinalIgnoreCase) >= 0);

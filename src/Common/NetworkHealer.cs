@@ -160,9 +160,9 @@ namespace Ikev2VPN.Common
             };
             using (Process p = Process.Start(psi))
             {
-                string output = p.StandardOutput.ReadToEndAsync().Wait(30000) ? "" : " (timed out)";
+                string timeoutNote = p.StandardOutput.ReadToEndAsync().Wait(30000) ? "" : " (timed out)";
                 if (!p.HasExited) { try { p.Kill(); } catch { } }
-                ConnectionMonitor.Log("wan miniports restarted" + output);
+                ConnectionMonitor.Log("wan miniports restarted" + timeoutNote);
             }
         }
     }

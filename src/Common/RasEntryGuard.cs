@@ -195,10 +195,10 @@ namespace Ikev2VPN.Common
                 }
                 catch (Exception ex) { sb.AppendLine("  " + book.Key + ": read error " + DiagExtras.Cut(ex.Message, 80)); }
             }
-            string[] mine2;
-            lock (_lock) mine2 = _history.ToArray();
-            sb.AppendLine("  fixed this run: " + (mine2.Length == 0 ? "none" : mine2.Length.ToString()));
-            foreach (string h in mine2) sb.AppendLine("    " + h);
+            string[] fixes;
+            lock (_lock) fixes = _history.ToArray();
+            sb.AppendLine("  fixed this run: " + (fixes.Length == 0 ? "none" : fixes.Length.ToString()));
+            foreach (string h in fixes) sb.AppendLine("    " + h);
             return sb.ToString();
         }
 

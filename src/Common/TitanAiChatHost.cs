@@ -51,8 +51,8 @@ namespace Ikev2VPN.Common
         {
             get
             {
-                string ai_url = (string)RegistryTools.GetSetting(Global.APP_NAME, "AI_URL", "");
-                return string.IsNullOrEmpty(ai_url) ? Origins : new[] { ai_url };
+                string aiUrl = (string)RegistryTools.GetSetting(Global.APP_NAME, "AI_URL", "");
+                return string.IsNullOrEmpty(aiUrl) ? Origins : new[] { aiUrl };
             }
         }
         public string AccountId => AiGlobals.UserName;      // 로그인 계정
