@@ -59,7 +59,7 @@ namespace Ikev2VPN.Common
             try
             {
                 if (Global.IsConnected) return true;
-                var s = Ikev2VPN.Common.ConnectionMonitor.OpenVpnState;
+                var s = ConnectionMonitor.OpenVpnState;
                 if (s == ConnectionMonitor.OvpnState.Connected || s == ConnectionMonitor.OvpnState.Connecting || s == ConnectionMonitor.OvpnState.Reconnecting) return true;
                 if (Global.mainView != null && Global.mainView.IsConnectingNow) return true;
             }
@@ -86,12 +86,12 @@ namespace Ikev2VPN.Common
                     {
                         try
                         {
-                            var st = Ikev2VPN.Common.ConnectionMonitor.OpenVpnState;
+                            var st = ConnectionMonitor.OpenVpnState;
                             // When connected and not mid-connect, it clicks Start, which acts as
                             // disconnect here. While connecting it clicks Cancel instead.
-                            if ((Global.IsConnected || st == Ikev2VPN.Common.ConnectionMonitor.OvpnState.Connected || st == Ikev2VPN.Common.ConnectionMonitor.OvpnState.Reconnecting) && !mv.IsConnectingNow)
+                            if ((Global.IsConnected || st == ConnectionMonitor.OvpnState.Connected || st == ConnectionMonitor.OvpnState.Reconnecting) && !mv.IsConnectingNow)
                                 mv.btnStart.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-                            else if (mv.IsConnectingNow || st == Ikev2VPN.Common.ConnectionMonitor.OvpnState.Connecting)
+                            else if (mv.IsConnectingNow || st == ConnectionMonitor.OvpnState.Connecting)
                                 mv.btnCancel.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                         }
                         catch { }
@@ -107,7 +107,7 @@ namespace Ikev2VPN.Common
                 if (!HasLiveTunnel()) return true;
             }
             // UI disconnect didn't end the tunnel: force cleanup
-            try { Ikev2VPN.Common.TitanCleanup.Run("ai-repair-disconnect"); } catch { }
+            try { TitanCleanup.Run("ai-repair-disconnect"); } catch { }
             // The result reflects the state after forced cleanup, so it can still be false.
             return !HasLiveTunnel();
         }

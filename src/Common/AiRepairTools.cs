@@ -107,7 +107,7 @@ namespace Ikev2VPN.Common {
         // ---------------------------------------------------------------
         // 실행 진입점 (동기 실행부를 Task.Run 으로 감싼다)
         // ---------------------------------------------------------------
-        public static System.Threading.Tasks.Task<ToolExecResult> ExecuteAsync(
+        public static Task<ToolExecResult> ExecuteAsync(
             int mode, string toolName, int risk, JObject args,
             string sessionCode, string sessionToken, CancellationToken ct = default(CancellationToken)) {
             return Task.Run(() => ExecuteSync(mode, toolName, risk, args ?? new JObject(), sessionCode, sessionToken, ct), ct);
@@ -437,8 +437,8 @@ namespace Ikev2VPN.Common {
                 ["lm_root_count"] = snap.LmRootCount,
                 ["cu_only_root_count"] = snap.CuPhysicalOnlyCount,
                 ["subject_bytes_total"] = snap.SubjectBytesTotal,
-                ["count_threshold"] = 150,
-                ["subject_bytes_threshold"] = 16384,
+                ["count_threshold"] = RootCertRepair.CountThreshold,
+                ["subject_bytes_threshold"] = RootCertRepair.SubjectBytesThreshold,
                 ["is_over_threshold"] = snap.IsOverThreshold,
                 ["installed_required_count"] = snap.InstalledRequiredUtoCount,
                 ["titan_root_summary"] = PcHints.DescribeRoots(),
@@ -472,9 +472,9 @@ namespace Ikev2VPN.Common {
         static JObject RunProbeUrl(JObject args) {
             JObject o = new JObject();
             List<string> urls = new List<string>();
-            foreach (string b in Ikev2VPN.Rest.RestService.BaseUrls) urls.Add(b.TrimEnd('/') + "/");
+            foreach (string b in RestService.BaseUrls) urls.Add(b.TrimEnd('/') + "/");
             urls.Add("https://api.vpn-service.example/ai_repair/v1/health");
-            foreach (string u in urls.ToArray()) {
+            foreach (string u in urls) {
                 // 각 API 호스트가 응답하는지 본다.
                 Stopwatch apiSw = Stopwatch.StartNew();
                 try {
@@ -525,7 +525,7 @@ namespace Ikev2VPN.Common {
             string domain = (string)args["domain"] ?? "node.gateway-host.example";
             // Only letters, digits, dots and hyphens survive, and leading hyphens are stripped so
             // the value cannot be read as an nslookup option.
-            domain = System.Text.RegularExpressions.Regex.Replace(domain.Trim(), @"[^A-Za-z0-9.-]", "").TrimStart('-');
+            domain = Regex.Replace(domain.Trim(), @"[^A-Za-z0-9.-]", "").TrimStart('-');
             if (string.IsNullOrEmpty(domain)) domain = "node.gateway-host.example";
             JArray ips = new JArray();
             string error = null;
@@ -573,7 +573,7 @@ namespace Ikev2VPN.Common {
             try { string ov = OpenVpnRouteSession.DiagnosticText() ?? ""; o["openvpn"] = MaskPii(ov.Length > 6000 ? ov.Substring(ov.Length - 6000) : ov); } catch { }
             try {
                 // 엔진(Xray/sing-box) 로그 최근 40줄 (호스트명은 허용 목록만 유지)
-                string[] lines = Ikev2VPN.V2ray.SingBoxManager.RecentLog.ToArray();
+                string[] lines = SingBoxManager.RecentLog.ToArray();
                 int from = Math.Max(0, lines.Length - 40);
                 JArray le = new JArray();
                 // Hosts are masked before the general PII masking, matching the order used for the
@@ -904,8 +904,8 @@ namespace Ikev2VPN.Common {
         static JObject RunSfcScan(CancellationToken ct, out int exitCode) {
             // sfc writes UTF-16 output, hence Encoding.Unicode. The 30-minute limit reflects how
             // long a full scan can take; the last 4000 characters keep the final summary.
-            string robust = RunHiddenCmd(AiGlobals.SysTool("sfc.exe"), "/scannow", 1800000, out exitCode, ct, Encoding.Unicode);
-            return new JObject { ["exit_code"] = exitCode, ["output"] = robust.Length > 4000 ? robust.Substring(robust.Length - 4000) : robust };
+            string output = RunHiddenCmd(AiGlobals.SysTool("sfc.exe"), "/scannow", 1800000, out exitCode, ct, Encoding.Unicode);
+            return new JObject { ["exit_code"] = exitCode, ["output"] = output.Length > 4000 ? output.Substring(output.Length - 4000) : output };
         }
 
         // ---------------------------------------------------------------

@@ -497,9 +497,9 @@ namespace Ikev2VPN.Common
         }
         public static string DiagnosticText()
         {
-            string summary="OpenVPN 025: no session in this app.";
+            string summary="OpenVPN: no session in this app.";
             OpenVpnRouteSession latest=_latest;
-            if(latest!=null)lock(latest._gate)summary="OpenVPN 025: running="+latest.RunningLocked()+", ready="+latest._ready+", session="+latest._id+", TAP="+(latest._tapGuid??"unknown")+", reason="+latest.Safe(latest._failure);
+            if(latest!=null)lock(latest._gate)summary="OpenVPN: running="+latest.RunningLocked()+", ready="+latest._ready+", session="+latest._id+", TAP="+(latest._tapGuid??"unknown")+", reason="+latest.Safe(latest._failure);
             string body;
             lock(LogGate)
             {
