@@ -12,7 +12,6 @@ namespace Ikev2VPN.Views
     /// <summary>
     /// ChangePasswordView.xaml에 대한 상호 작용 논리
     /// </summary>
-    using Comm = Ikev2VPN.Common;
     public partial class ChangePasswordView : Page
     {
         private MainWindow mainForm;
@@ -35,7 +34,7 @@ namespace Ikev2VPN.Views
             {
                 Global.serverIndex += 1;
             }
-            RestService initRestClient = new RestService();
+            new RestService();
         }
         private void Button_Click(object sender, RoutedEventArgs e)
         {

@@ -78,7 +78,7 @@ namespace Ikev2VPN.Views
             {
                 await Task.Run(() =>
                 {
-                    DisalbeIpv6();
+                    DisableIpv6();
                 });
             }
 
@@ -117,7 +117,7 @@ namespace Ikev2VPN.Views
                 dialog.BtnCancelVisible = true;
                 dialog.btnConfirm.Click += (s, a) =>
                 {
-                    System.Diagnostics.Process.Start(Global.BASE_URL + "/download/windows");
+                    Process.Start(Global.BASE_URL + "/download/windows");
                     Application.Current.Shutdown();
                 };
 
@@ -167,7 +167,7 @@ namespace Ikev2VPN.Views
         {
             if (Properties.Settings.Default.autoLogin)
             {
-                Rest.request.CheckLoginRequest request = new Rest.request.CheckLoginRequest();
+                CheckLoginRequest request = new CheckLoginRequest();
 
                 request.device_type = "Windows";
                 request.app_version = Global.APP_VERSION;
@@ -541,7 +541,7 @@ namespace Ikev2VPN.Views
 
         private static string ApiWaitText()
         {
-            var lang = System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName;
+            var lang = Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName;
             if (lang == "ko")
                 return "IxsaTix 서버에 연결하지 못하고 있습니다.\n① 휴대폰 핫스팟에 PC 를 연결해 다시 실행해 보세요.\n② 핫스팟에서 되면 공유기·광모뎀 전원을 1분 껐다 켜 주세요.\n③ 그래도 안 되면 고객센터로 알려 주세요. (계속 다시 시도 중)";
             if (lang == "zh")
@@ -561,11 +561,11 @@ namespace Ikev2VPN.Views
                 Global.serverIndex++;
 
             //Assigned Next Index Server
-            RestService rs = new RestService();
+            new RestService();
 
         }
 
-        private void DisalbeIpv6()
+        private void DisableIpv6()
         {
             // Picks the first active adapter that is not loopback, tunnel, or virtual; if there is
             // none, nothing is changed.
@@ -635,10 +635,10 @@ namespace Ikev2VPN.Views
         {
             
 
-            string windowVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            string fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
 
             CheckVersionRequest request = new CheckVersionRequest();
-            request.version_code = windowVersion;
+            request.version_code = fileVersion;
 
             CheckVersionResponse response = WaitApi(() => restClient.CheckVersion(request));
 
@@ -816,8 +816,6 @@ namespace Ikev2VPN.Views
             {
                 RunCommand(TapPath + "\\" + "tap_windows_Win10.exe");
             }
-            Task.Run(() => {
-            });
         }
         /// <summary>
         /// Starts the process and returns at once; the output is not redirected, so the result is
@@ -841,8 +839,7 @@ namespace Ikev2VPN.Views
 
             proc.Start();
             proc.Dispose();
-            string output = "";
-            return output;
+            return "";
         }
 
         private bool CheckAdapter()

@@ -38,60 +38,60 @@ namespace Ikev2VPN.Views
             } else {
                 Global.serverIndex++;
             }
-            var restClient = new RestService();
+            new RestService();
         }
         
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             // A failure reading the auto-start state is ignored and leaves the box unchanged.
             try { cbAutoStart.IsChecked = MainWindow.IsAutoStartEnabledStatic(); } catch { }
-            ShowLoding();
+            ShowLoading();
             
             Task.Run(() =>
             {
-                var loginResponse = restClient.GetUserInfo(new GetUserInfoRequest());
+                var infoResponse = restClient.GetUserInfo(new GetUserInfoRequest());
                 
                 // Retries once on each of the other servers; each retry advances
                 // Global.serverIndex.
                 int retryCnt = 0;
-                while (loginResponse == null && retryCnt < 4) {
+                while (infoResponse == null && retryCnt < 4) {
                     this.initRestService();
-                    loginResponse = restClient.GetUserInfo(new GetUserInfoRequest());
+                    infoResponse = restClient.GetUserInfo(new GetUserInfoRequest());
                     retryCnt++;
                 }
                 
                 // Persists whichever base URL finally answered so it can be reused later.
-                if (loginResponse != null)
+                if (infoResponse != null)
                     RegistryTools.SaveSetting(Global.APP_NAME, "API_URL", Global.USED_BASE_URL);
                 // 200 fills the page and 400 signs out; no answer or any other result stops the
                 // loading and tells the user.
-                switch (loginResponse == null ? 0 : loginResponse.Result)
+                switch (infoResponse == null ? 0 : infoResponse.Result)
                 {
                     case 200:
                         // Control updates must run on the UI thread because this code runs inside
                         // Task.Run.
                         Application.Current.Dispatcher.Invoke(delegate
                         {
-                            textEmail.Content = loginResponse.Email;
-                            textName.Content = loginResponse.Username;
-                            if (string.IsNullOrEmpty(loginResponse.ProductName))
+                            textEmail.Content = infoResponse.Email;
+                            textName.Content = infoResponse.Username;
+                            if (string.IsNullOrEmpty(infoResponse.ProductName))
                             {
                                 textItem.Content = (string)Application.Current.Resources["text_empty"];
                             }
                             else
                             {
-                                textItem.Content = loginResponse.ProductName;
+                                textItem.Content = infoResponse.ProductName;
                             }
-                            if (string.IsNullOrEmpty(loginResponse.InfoValue))
+                            if (string.IsNullOrEmpty(infoResponse.InfoValue))
                             {
                                 textExpired.Content = (string)Application.Current.Resources["text_empty"];
                             }
                             else
                             {
-                                textExpired.Content = loginResponse.InfoValue;
+                                textExpired.Content = infoResponse.InfoValue;
                             }
-                            textRefcode.Content = loginResponse.Rec;
-                            HideLoding();
+                            textRefcode.Content = infoResponse.Rec;
+                            HideLoading();
                         });
                         break;
                     case 400:
@@ -100,9 +100,9 @@ namespace Ikev2VPN.Views
                             mainForm.HideSideMenu();
                             // Clearing and saving the session values before navigating means the
                             // next start also begins signed out.
-                            Ikev2VPN.Properties.Settings.Default.sessionid = string.Empty;
-                            Ikev2VPN.Properties.Settings.Default.csrftoken = string.Empty;
-                            Ikev2VPN.Properties.Settings.Default.Save();
+                            Settings.Default.sessionid = string.Empty;
+                            Settings.Default.csrftoken = string.Empty;
+                            Settings.Default.Save();
                             NavigationService.Navigate(new IntroView(mainForm));
                             // Removing the back entry stops the user from returning to this page
                             // after the expired session is cleared.
@@ -112,7 +112,7 @@ namespace Ikev2VPN.Views
                     default:
                         Application.Current.Dispatcher.Invoke(delegate
                         {
-                            HideLoding();
+                            HideLoading();
                             MessageBox.Show(AiGlobals.L("无法获取账户信息，请稍后再试。", "계정 정보를 불러오지 못했습니다. 잠시 후 다시 시도해 주세요.", "The account details could not be loaded. Please try again later."),
                                 (string)Application.Current.Resources["text_alert"]);
                         });
@@ -121,7 +121,7 @@ namespace Ikev2VPN.Views
             });
         }
 
-        void ShowLoding() 
+        void ShowLoading() 
         {
             textEmail.Visibility = Visibility.Hidden;
             lodingEmail.Visibility = Visibility.Visible;
@@ -131,7 +131,7 @@ namespace Ikev2VPN.Views
             lodingInfo.IsIndeterminate = true;
         }
 
-        void HideLoding() 
+        void HideLoading() 
         {
             textEmail.Visibility = Visibility.Visible;
             lodingEmail.Visibility = Visibility.Hidden;
