@@ -27,7 +27,7 @@ namespace Ikev2VPN.Views
 
         List<ServerModel> serverList;
 
-        ServerModel priviousSeletedItem;
+        ServerModel previousSelectedItem;
         public ServerModel selectedServer;
         public bool isSave = false;
         /// <summary>
@@ -56,32 +56,32 @@ namespace Ikev2VPN.Views
             try
             {
                 serverList = new List<ServerModel>();
-                if (Ikev2VPN.Common.Global.selectedProtocol.Equals("IKEV2"))
+                if (Global.selectedProtocol.Equals("IKEV2"))
                 {
                     // This assigns the global list itself, so the Telecom, SelectedImage,
                     // ServerStatus and Ping values set in this window persist on those shared
                     // models.
-                    serverList = Ikev2VPN.Common.Global.IKEv2List;
+                    serverList = Global.IKEv2List;
                 }
-                else if (Ikev2VPN.Common.Global.selectedProtocol.Equals("SSTP"))
+                else if (Global.selectedProtocol.Equals("SSTP"))
                 {
-                    serverList = Ikev2VPN.Common.Global.SSTPList;
+                    serverList = Global.SSTPList;
                 }
-                else if (Ikev2VPN.Common.Global.selectedProtocol.Equals("PPTP"))
+                else if (Global.selectedProtocol.Equals("PPTP"))
                 {
-                    serverList = Ikev2VPN.Common.Global.PPTPList;
+                    serverList = Global.PPTPList;
                 }
-                else if (Ikev2VPN.Common.Global.selectedProtocol.Equals("L2TP"))
+                else if (Global.selectedProtocol.Equals("L2TP"))
                 {
-                    serverList = Ikev2VPN.Common.Global.L2TPList;
+                    serverList = Global.L2TPList;
                 }
-                else if (Ikev2VPN.Common.Global.selectedProtocol.Equals("OPENVPN"))
+                else if (Global.selectedProtocol.Equals("OPENVPN"))
                 {
-                    serverList = Ikev2VPN.Common.Global.OpenVPNList;
+                    serverList = Global.OpenVPNList;
                 }
-                else if (Ikev2VPN.Common.Global.selectedProtocol.Equals("V2RAY"))
+                else if (Global.selectedProtocol.Equals("V2RAY"))
                 {
-                    serverList = Ikev2VPN.Common.Global.V2rayList;
+                    serverList = Global.V2rayList;
                 }
 
                 // Clears the leftover test result and check mark from an earlier opening, since
@@ -92,8 +92,8 @@ namespace Ikev2VPN.Views
                     serverList[i].SelectedImage = "";
                 }
                 convertCountryImage();
-                convertServerStauts();
-                // Must run after convertServerStauts, because it overwrites ServerStatus with the
+                convertServerStatus();
+                // Must run after convertServerStatus, because it overwrites ServerStatus with the
                 // auto-connect badge.
                 RefreshAutoConnectStatus();
 
@@ -133,7 +133,7 @@ namespace Ikev2VPN.Views
             this.Top = mainWindow.Top;
         }
 
-        private void convertServerStauts()
+        private void convertServerStatus()
         {
             foreach (ServerModel item in serverList)
             {
@@ -269,22 +269,22 @@ namespace Ikev2VPN.Views
 
                 if (serverModel.Is_active != (int)Server_IS_ACTIVE.TYPE.NORMAL || serverModel.Is_status != (int)Server_IS_STATUS.TYPE.ON)
                 {
-                    System.Windows.MessageBox.Show("해당 서버는 점검중입니다. 다른서버를 이용해주세요.");
+                    MessageBox.Show("해당 서버는 점검중입니다. 다른서버를 이용해주세요.");
                     // The initial selection still arms isSave, so the user's next pick closes the window.
                     isSave = true;
                     return;
                 }
 
-                if (priviousSeletedItem != null)
+                if (previousSelectedItem != null)
                 {
-                    priviousSeletedItem.SelectedImage = "";
+                    previousSelectedItem.SelectedImage = "";
                 }
                 if (serverModel != null)
                 {
                     serverModel.SelectedImage = "../Resources/server-check@2x.png";
                 }
                 selectedServer = serverModel;
-                priviousSeletedItem = serverModel;
+                previousSelectedItem = serverModel;
                 // A server with Id 0 is treated as the automatic choice.
                 if (selectedServer.Id == 0)
                 {
@@ -370,11 +370,11 @@ namespace Ikev2VPN.Views
                             }
                         }
                     }
-                    catch (Exception sc)
+                    catch (Exception ex)
                     {
                         serverList[i].Ping = 100000;
                         serverList[i].Telecom = "Not reachable";
-                        Console.WriteLine(sc.ToString());
+                        Console.WriteLine(ex.ToString());
                     }
                 });
                 if (i == 0)
@@ -455,24 +455,24 @@ namespace Ikev2VPN.Views
         /// Downloads from port 8000 on the host and returns the speed in KB per second; any failure
         /// returns 0.
         /// </summary>
-        public double CheckInternetSpeed(string serverIp)
+        public double CheckInternetSpeed(string host)
         {
             try
             {
-                DateTime dateTime = DateTime.Now;
+                DateTime started = DateTime.Now;
                 byte[] data;
-                using (WebClient webClient = new WebClient()) data = webClient.DownloadData("http://" + serverIp + ":8000");
-                DateTime dateTime1 = DateTime.Now;
+                using (WebClient webClient = new WebClient()) data = webClient.DownloadData("http://" + host + ":8000");
+                DateTime finished = DateTime.Now;
                 // KB are counted with their fraction: 1536 bytes in 0.5 s gives 1.5 / 0.5 = 3. A
                 // result that rounds to 0 is returned with two decimals instead.
-                double bytesPerSecond = Math.Round(data.Length / 1024.0 / (dateTime1 - dateTime).TotalSeconds, 0);
-                if (bytesPerSecond > 0)
+                double kbPerSecond = Math.Round(data.Length / 1024.0 / (finished - started).TotalSeconds, 0);
+                if (kbPerSecond > 0)
                 {
-                    return bytesPerSecond;
+                    return kbPerSecond;
                 }
                 else
                 {
-                    return Math.Round(data.Length / 1024.0 / (dateTime1 - dateTime).TotalSeconds, 2);
+                    return Math.Round(data.Length / 1024.0 / (finished - started).TotalSeconds, 2);
                 }
 
             }

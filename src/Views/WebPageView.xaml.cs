@@ -30,25 +30,25 @@ namespace Ikev2VPN.Views
 
         public void load(string url)
         {
-            Browser123.Address = url;
+            Browser.Address = url;
         }
 
         public void SetCookie(string csrf, string sessionid)
         {
             // The global manager is shared by every browser in the process.
             var manager = Cef.GetGlobalCookieManager(null);
-            var cookie = new Cookie()
+            var csrfCookie = new Cookie()
             {
                 Name = "csrftoken",
                 Value = csrf
             };
-            var cookie2 = new Cookie()
+            var sessionCookie = new Cookie()
             {
                 Name = "sessionid",
                 Value = sessionid
             };
-            manager.SetCookie(Global.BASE_URL, cookie, null);
-            manager.SetCookie(Global.BASE_URL, cookie2, null);
+            manager.SetCookie(Global.BASE_URL, csrfCookie, null);
+            manager.SetCookie(Global.BASE_URL, sessionCookie, null);
 
         }
     }
