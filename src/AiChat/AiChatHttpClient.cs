@@ -29,8 +29,7 @@ namespace Ikev2VPN.AiChat
             var list = new string[raw.Length];
             for (int i = 0; i < raw.Length; i++)
             {
-                var o = (raw[i] ?? "").Trim().TrimEnd('/');
-                list[i] = o;
+                list[i] = (raw[i] ?? "").Trim().TrimEnd('/');
             }
             _origins = list;
         }

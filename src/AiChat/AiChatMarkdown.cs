@@ -39,9 +39,8 @@ namespace Ikev2VPN.AiChat
             // Line endings are normalised to \n first so that a lone \r also splits lines.
             var lines = (text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim().Split('\n');
             var first = true;
-            foreach (var raw in lines)
+            foreach (var line in lines)
             {
-                var line = raw;
                 if (string.IsNullOrWhiteSpace(line)) continue;
 
                 // Every line except the first gets a 4-pixel top gap, so the first block sits

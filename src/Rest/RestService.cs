@@ -13,7 +13,7 @@ namespace Ikev2VPN.Rest
     /// </summary>
     public sealed class RestService
     {
-        #region CheckVersion(Ikev2VPN.Rest.request.CheckVersionRequest) REST Resource
+        #region Base URLs
 
         /// <summary>
         /// The order matches the serverIndex cases in the constructor: index 0 is BASE_URL1 and
@@ -65,8 +65,8 @@ namespace Ikev2VPN.Rest
                     if (IsFirstCall)
                     {
                         // A missing or empty API_URL setting keeps the built-in BASE_URL1.
-                        string api_url = (string)RegistryTools.GetSetting(Global.APP_NAME, "API_URL", "");
-                        if (!string.IsNullOrEmpty(api_url))
+                        string apiUrl = (string)RegistryTools.GetSetting(Global.APP_NAME, "API_URL", "");
+                        if (!string.IsNullOrEmpty(apiUrl))
                         {
                             // The test host is used only when an API_URL override exists. Without
                             // an override, IS_TEST has no effect here.
@@ -76,7 +76,7 @@ namespace Ikev2VPN.Rest
                             }
                             else
                             {
-                                Global.USED_BASE_URL = api_url;
+                                Global.USED_BASE_URL = apiUrl;
                             }
                         }
                         else
@@ -136,16 +136,16 @@ namespace Ikev2VPN.Rest
                 if (r == null || r.ResponseStatus != ResponseStatus.Completed ||
                     (int)r.StatusCode >= 400 || r.Data == null)
                 {
-                    string base1 = r != null ? (r.ErrorMessage ?? "") : "";
+                    string error = r != null ? (r.ErrorMessage ?? "") : "";
                     // This keeps each log line bounded. For example, a 250-character error is cut
                     // to its first 100 characters.
-                    if (base1.Length > 100) base1 = base1.Substring(0, 100);
+                    if (error.Length > 100) error = error.Substring(0, 100);
                     ConnectionMonitor.Log(string.Format(
                         "api fail {0} {1}/{2} status={3} http={4} {5}ms {6}",
                         request.Method, Global.USED_BASE_URL, request.Resource,
                         r == null ? "null" : r.ResponseStatus.ToString(),
-                        r == null ? (int)0 : (int)r.StatusCode,
-                        sw.ElapsedMilliseconds, base1));
+                        r == null ? 0 : (int)r.StatusCode,
+                        sw.ElapsedMilliseconds, error));
                 }
             }
             catch { }

@@ -65,15 +65,11 @@ namespace Ikev2VPN.Rest.response
             get { return vpn_smart_match_v2dns; }
             set { vpn_smart_match_v2dns = value; }
         }
-        /// <summary>
-        /// The deserializer matches the property name, not the vpn_protocol field, so the reply key
-        /// is paired with Vpn_smart_match_protocol.
-        /// </summary>
-        private string vpn_protocol;
+        private string vpn_smart_match_protocol;
         public string Vpn_smart_match_protocol
         {
-            get { return vpn_protocol; }
-            set { vpn_protocol = value; }
+            get { return vpn_smart_match_protocol; }
+            set { vpn_smart_match_protocol = value; }
         } 
         public string Vpn_username
         {
